@@ -196,14 +196,14 @@ namespace RimChess
         public static void ToggleDebugging()
         {
             var currentLevel = RimChessMod.Settings.debugLevel;
-            // Disabled switches to BasicDebugging, and any other level switches to Disabled, so a
+            // None switches to Basic, and any other level switches to None, so a
             // higher level is not restored by toggling twice.
-            var newLevel = currentLevel == DebugLevel.Disabled ? DebugLevel.BasicDebugging : DebugLevel.Disabled;
+            var newLevel = currentLevel == DebugLevel.None ? DebugLevel.Basic : DebugLevel.None;
             
             // The value is only assigned here; nothing in this method writes the settings out.
             RimChessMod.Settings.debugLevel = newLevel;
             
-            Messages.Message($"RimChess Debug: Debugging {(newLevel != DebugLevel.Disabled ? "ENABLED" : "DISABLED")}", 
+            Messages.Message($"RimChess Debug: Debugging {(newLevel != DebugLevel.None ? "ENABLED" : "DISABLED")}", 
                 MessageTypeDefOf.NeutralEvent);
             Log.Message($"RimChess Debug: Debugging toggled to {newLevel}");
         }

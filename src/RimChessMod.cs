@@ -137,6 +137,8 @@ namespace RimChess
             // argument as a tooltip.
             listing.CheckboxLabeled("Enable Chess API Integration", ref Settings.enableAPIIntegration, 
                 "Connect to chess-api.com for advanced AI opponents. Requires internet connection.");
+            listing.Label("Chess API URL:");
+            Settings.chessApiUrl = listing.TextEntry(Settings.chessApiUrl);
             
             listing.CheckboxLabeled("Enable Death Match Mode", ref Settings.enableDeathMatchMode, 
                 "Allow high-stakes chess games where losers suffer real consequences.");

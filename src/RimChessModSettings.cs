@@ -20,6 +20,8 @@ namespace RimChess
     {
         // Legacy settings (maintain compatibility)
         public bool enableAPIIntegration = true;
+        /// <summary>Address of the chess-engine web API that the AI's moves are asked from.</summary>
+        public string chessApiUrl = "https://chess-api.com/v1";
         public bool enableDeathMatchMode = true;
         public bool enableTournaments = true;
         /// <summary>
@@ -128,6 +130,7 @@ namespace RimChess
             
             // Legacy compatibility
             Scribe_Values.Look(ref enableAPIIntegration, "enableAPIIntegration", true);
+            Scribe_Values.Look(ref chessApiUrl, "chessApiUrl", "https://chess-api.com/v1");
             Scribe_Values.Look(ref enableDeathMatchMode, "enableDeathMatchMode", true);
             Scribe_Values.Look(ref enableTournaments, "enableTournaments", true);
             // When saving, a value equal to the given default is not written, and when loading, a

@@ -234,7 +234,7 @@ namespace RimChess.Chess
         /// </summary>
         public Pawn GetCurrentPlayer()
         {
-            if (board.CurrentPlayer == ChessBoard.ChessColor.White)
+            if (board.CurrentPlayer == PieceColor.White)
             {
                 // Both branches of the inner conditional yield null, so the opponent's turn always
                 // reads as null here.
@@ -252,7 +252,7 @@ namespace RimChess.Chess
         /// </summary>
         public Pawn GetCurrentPlayerActual()
         {
-            if (board.CurrentPlayer == ChessBoard.ChessColor.White)
+            if (board.CurrentPlayer == PieceColor.White)
             {
                 return isPlayer1White ? player1 : player2;
             }

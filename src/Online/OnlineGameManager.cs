@@ -904,6 +904,14 @@ namespace RimChess.Online
         public string TimedOutPlayer { get; set; }
     }
 
+    public class ChatMessage
+    {
+        public string GameId { get; set; }
+        public string Username { get; set; }
+        public string Message { get; set; }
+        public long Timestamp { get; set; }
+    }
+
     public class TimerUpdateData
     {
         public string GameId { get; set; }
