@@ -72,9 +72,9 @@ namespace RimChess
         {
             DebugLog("Attempting to make pre-toil reservations");
             
-            // Reserves the table for this pawn with a one-pawn limit and the default stack count
+            // Reserves the table for this pawn for up to two pawns, both players, with stack count 0
             // and layer; errorOnFailed decides whether a refusal is reported as an error.
-            if (!pawn.Reserve(job.targetA, job, 1, -1, null, errorOnFailed))
+            if (!pawn.Reserve(job.targetA, job, 2, 0, null, errorOnFailed))
             {
                 DebugLog("Failed to reserve chess table");
                 return false;

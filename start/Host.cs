@@ -62,7 +62,8 @@ namespace RimChessStart
                 RedirectStandardOutput = true,
                 UseShellExecute = false
             });
-            string ready = engine.StandardOutput.ReadLine();
+            string ready;
+            while ((ready = engine.StandardOutput.ReadLine()) != null && !ready.Contains("listening")) { }
             AppDomain.CurrentDomain.ProcessExit += (s, e) => StopEngine();
             RimChessMod.Settings.chessApiUrl = $"http://127.0.0.1:{port}/v1";
             Log.Message($"[host] {ready}");

@@ -187,24 +187,22 @@ namespace Verse.AI
 
     public class ReservationManager
     {
-        private readonly Dictionary<Thing, Pawn> claims = new Dictionary<Thing, Pawn>();
-        public bool Reserve(Pawn claimant, LocalTargetInfo target)
+        private readonly List<(Thing thing, Pawn pawn)> claims = new List<(Thing, Pawn)>();
+        public bool Reserve(Pawn claimant, LocalTargetInfo target, int maxPawns)
         {
             if (target.Thing == null) return true;
-            if (claims.TryGetValue(target.Thing, out var other) && other != claimant && other.jobs.curJob != null) return false;
-            claims[target.Thing] = claimant;
+            var others = claims.Count(c => c.thing == target.Thing && c.pawn != claimant);
+            if (others >= maxPawns) return false;
+            claims.Add((target.Thing, claimant));
             return true;
         }
-        public void ReleaseAllClaimedBy(Pawn claimant)
-        {
-            foreach (var k in claims.Where(kv => kv.Value == claimant).Select(kv => kv.Key).ToList()) claims.Remove(k);
-        }
+        public void ReleaseAllClaimedBy(Pawn claimant) => claims.RemoveAll(c => c.pawn == claimant);
     }
 
     public static class ReservationUtility
     {
         public static bool Reserve(this Pawn p, LocalTargetInfo target, Job job, int maxPawns = 1, int stackCount = -1, object layer = null, bool errorOnFailed = true)
-            => p.Map != null && p.Map.reservationManager.Reserve(p, target);
+            => p.Map != null && p.Map.reservationManager.Reserve(p, target, maxPawns);
     }
 
     public static class ReachabilityUtility
