@@ -18,7 +18,7 @@ namespace RimChessStart
             string root = FindRoot();
             string config = Option(args, "--config") ?? Path.Combine(root, "start", "config");
             Host.LoadMod(root, config);
-            if (!args.Contains("--no-engine") && RimChessMod.Settings.chessApiUrl.StartsWith("https://chess-api.com"))
+            if (!args.Contains("--no-engine") && (RimChessMod.Settings.chessApiUrl.StartsWith("https://chess-api.com") || RimChessMod.Settings.chessApiUrl.StartsWith("http://127.0.0.1")))
                 Host.StartEngine();
             var host = new Host();
             host.NewGame();

@@ -3,8 +3,11 @@ using Xunit;
 
 namespace RimChess.Tests
 {
+    [Collection("host")]
     public class ChessBoardTests
     {
+        public ChessBoardTests() => TestHost.NewGame();
+
         static ChessMove M(string uci) => new ChessMove(Sq(uci.Substring(0, 2)), Sq(uci.Substring(2, 2)));
         static Vector2i Sq(string s) => new Vector2i(s[0] - 'a', s[1] - '1');
 

@@ -1,0 +1,126 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using RimChess.Chess;
+using RimChessStart;
+using RimWorld;
+using Verse;
+using Xunit;
+
+namespace RimChess.Tests
+{
+    [Collection("host")]
+    public class JobTests
+    {
+        [Fact]
+        public void GameAgainstAIGetsEngineMoves()
+        {
+            var host = TestHost.NewGame();
+            Host.StartEngine();
+            RimChessMod.Settings.allowAIBlunders = false;
+            TestHost.SetUpGame(host, "Alice", 2, null);
+            var game = host.Table.CurrentGame;
+            Assert.NotNull(game);
+            Assert.True(host.TickUntil(() => game.moveHistory.Count(m => m.StartsWith("AI:")) >= (game.isPlayer1White ? 0 : 1) && game.CanPlayerMove(game.player1)));
+            var board = game.board;
+            var move = Enumerable.Range(0, 64).SelectMany(i => board.GetLegalMoves(new Vector2i(i % 8, i / 8))).First();
+            Assert.True(game.MakeMove(move, game.player1));
+            int before = game.moveHistory.Count;
+            Assert.True(host.TickUntil(() => game.moveHistory.Count > before));
+            Assert.StartsWith("AI:", game.moveHistory.Last());
+        }
+
+        [Fact]
+        public void EngineStoppedReportsErrorAndSessionMayRetry()
+        {
+            var host = TestHost.NewGame();
+            Host.StopEngine();
+            RimChessMod.Settings.chessApiUrl = $"http://127.0.0.1:{Host.FreePort()}/v1";
+            TestHost.SetUpGame(host, "Alice", 2, null);
+            var game = host.Table.CurrentGame;
+            if (game.isPlayer1White) game.MakeMove(new ChessMove(new Vector2i(4, 1), new Vector2i(4, 3)), game.player1);
+            Assert.True(host.TickUntil(() => Log.Lines.Any(l => l.Contains("AI move failed"))));
+            Assert.True(host.TickUntil(() => !game.waitingForAIMove));
+        }
+
+        [Fact]
+        public void GameWithColonistGivesJobsAndSeatsBoth()
+        {
+            var host = TestHost.NewGame();
+            TestHost.SetUpGame(host, "Alice", 3, "Bob");
+            Assert.True(host.TickUntil(() => host.Table.IsPawnAtSpot(host.PawnNamed("Alice")) && host.Table.IsPawnAtSpot(host.PawnNamed("Bob")), 2000));
+            Assert.Equal("PlayChess", host.PawnNamed("Alice").jobs.curJob.def.defName);
+            Assert.Equal("ChessPartner", host.PawnNamed("Bob").jobs.curJob.def.defName);
+            Assert.Contains("Ranked", host.Run("inspect"));
+        }
+
+        [Fact]
+        public void BoardWindowMakesMoveAndRefusesIllegalPick()
+        {
+            Host.StopEngine();
+            Host host;
+            do { host = TestHost.NewGame(); TestHost.SetUpGame(host, "Alice", 2, null); }
+            while (!host.Table.CurrentGame.isPlayer1White);
+            var game = host.Table.CurrentGame;
+            host.Run("tick 200");
+            Assert.NotNull(Find.WindowStack.WindowOfType<Window_Chess>());
+            Assert.Contains("Illegal move", host.Run("click e7"));
+            host.Run("click e2");
+            host.Run("click e4");
+            Assert.Equal(PieceType.Pawn, game.board.GetPiece(new Vector2i(4, 3))?.type);
+        }
+
+        [Fact]
+        public void SettingsPageSavesValue()
+        {
+            var host = TestHost.NewGame();
+            bool before = RimChessMod.Settings.enableDeathMatchMode;
+            host.Run("settings");
+            host.Run("click Enable Death Match Mode");
+            host.Run("close Dialog_ModSettings");
+            Assert.Equal(!before, RimChessMod.Settings.enableDeathMatchMode);
+            var file = Directory.GetFiles(TestHost.Config, "Mod_*.xml").Single();
+            Assert.Equal((!before).ToString(), XDocument.Load(file).Root.Element("enableDeathMatchMode")?.Value ?? "True");
+        }
+
+        [Fact]
+        public void SaveAndLoadKeepsGameInProgress()
+        {
+            var host = TestHost.NewGame();
+            TestHost.SetUpGame(host, "Alice", 3, "Bob");
+            host.Run("tick 300");
+            var fen = host.Table.CurrentGame.board.ToFEN();
+            host.Run("save");
+            host.Run("load");
+            Assert.Equal(fen, host.Table.CurrentGame.board.ToFEN());
+            Assert.Same(host.PawnNamed("Alice"), host.Table.CurrentGame.player1);
+        }
+
+        [Fact]
+        public void EachDebugActionRuns()
+        {
+            var host = TestHost.NewGame();
+            TestHost.SetUpGame(host, "Alice", 2, "Bob");
+            foreach (var (method, attr) in Host.DebugActions())
+            {
+                var output = host.Run($"debug {attr.name} @Alice");
+                Assert.DoesNotContain("[error]", output);
+            }
+            Assert.Contains(Log.Lines, l => l.Contains("Set Alice ELO to 2400"));
+        }
+
+        [Fact]
+        public void ShippedDefsHoldEveryNameTheCodeAsksFor()
+        {
+            TestHost.NewGame();
+            var src = Path.Combine(Program.FindRoot(), "src");
+            var names = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+                .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), "(GetNamed\\(|thoughtDefName = )\"([A-Za-z]+)\"").Select(m => m.Groups[2].Value))
+                .Distinct().ToList();
+            Assert.Contains("ChessELORating", names);
+            foreach (var name in names)
+                Assert.True(DefDatabase<ThoughtDef>.GetNamedSilentFail(name) != null || DefDatabase<HediffDef>.GetNamedSilentFail(name) != null
+                    || DefDatabase<JobDef>.GetNamedSilentFail(name) != null || DefDatabase<JoyKindDef>.GetNamedSilentFail(name) != null, name);
+        }
+    }
+}
