@@ -94,9 +94,9 @@ namespace UnityEngine
         public static Color color = Color.white;
         public static bool enabled = true;
         public static Matrix4x4 matrix;
-        public static void Label(Rect rect, string text) => Verse.HostUI.Record("label", text);
+        public static void Label(Rect rect, string text) => Verse.HostUI.Record("label", text, rect);
         public static void Label(Rect rect, string text, GUIStyle style) => Label(rect, text);
-        public static bool Button(Rect rect, string text) => Verse.HostUI.Button(text, rect);
+        public static bool Button(Rect rect, string text) => Verse.HostUI.Button(text, rect, string.IsNullOrEmpty(text));
         public static bool Button(Rect rect, string text, GUIStyle style) => Button(rect, text);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
         public static void EndScrollView() { }
