@@ -88,6 +88,7 @@ namespace RimChessStart
         /// <summary>A new game: the mod's GameComponents made by reflection with the Game, a map, table, chairs and colonists.</summary>
         public void NewGame(params (string name, int intellectual)[] colonists)
         {
+            foreach (var window in Find.WindowStack.Windows) Find.WindowStack.TryRemove(window, false);
             var game = new Game();
             Current.Game = game;
             foreach (var type in typeof(RimChessMod).Assembly.GetTypes().Where(t => typeof(GameComponent).IsAssignableFrom(t) && !t.IsAbstract))
@@ -152,7 +153,7 @@ namespace RimChessStart
         }
 
         /// <summary>Runs frames (and ticks) until the condition holds or the real-time limit passes.</summary>
-        public bool TickUntil(Func<bool> condition, int maxTicks = 20000, int realMs = 30000)
+        public bool TickUntil(Func<bool> condition, int maxTicks = 200000, int realMs = 30000)
         {
             var watch = Stopwatch.StartNew();
             for (int i = 0; i < maxTicks && watch.ElapsedMilliseconds < realMs; i++)

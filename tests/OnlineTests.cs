@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using RimChess.Chess;
+using RimChess.Online;
+using RimChessStart;
+using Verse;
+using Xunit;
+
+namespace RimChess.Tests
+{
+    /// <summary>Starts the game-server replacement (stubs/server) on a free loopback port.</summary>
+    public sealed class GameServer : IDisposable
+    {
+        private readonly Process server;
+        public readonly string Url;
+
+        public GameServer()
+        {
+            int port = Host.FreePort();
+            server = Process.Start(new ProcessStartInfo("node", $"server/server.js {port}")
+            { WorkingDirectory = Path.Combine(Program.FindRoot(), "stubs"), RedirectStandardOutput = true, UseShellExecute = false });
+            while (server.StandardOutput.ReadLine()?.Contains("listening") == false) { }
+            Url = $"ws://127.0.0.1:{port}";
+        }
+
+        public void Dispose() => server.Kill(true);
+    }
+
+    [Collection("host")]
+    public class OnlineTests : IClassFixture<GameServer>
+    {
+        private readonly GameServer server;
+        public OnlineTests(GameServer server) { this.server = server; }
+
+        private string Connect(Host host)
+        {
+            host.Run("menu Alice");
+            host.Run("choose 1");
+            host.Run("choose 1");
+            host.Run($"type Server URL: = {server.Url}");
+            host.Run("click Connect to Server");
+            host.TickUntil(() => NetworkManager.Instance.IsConnected, realMs: 15000);
+            return host.Run("windows");
+        }
+
+        private static string Account(Host host, string command, string user, string password)
+        {
+            if (command == "Create Account") host.Run("click Register");
+            host.Run($"type Username: = {user}");
+            host.Run($"type Password: = {password}");
+            if (command == "Create Account") host.Run($"type Confirm Password: = {password}");
+            host.Run($"click {command}");
+            host.Run("wait 800");
+            return host.Run("windows");
+        }
+
+        private static SocketIOEvent Next(WebSocketClient client, string name)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 15000; Thread.Sleep(10))
+                for (var e = client.GetNextEvent(); e != null; e = client.GetNextEvent())
+                    if (e.Name == name) return e;
+            throw new TimeoutException(name);
+        }
+
+        /// <summary>A second account through the mod's own Socket.IO client, as another player's machine.</summary>
+        private WebSocketClient Opponent(string user)
+        {
+            var client = new WebSocketClient();
+            Assert.True(client.ConnectAsync(server.Url).Result);
+            for (var watch = Stopwatch.StartNew(); !client.IsConnected && watch.ElapsedMilliseconds < 15000;) Thread.Sleep(10);
+            client.EmitEvent("register", new Dictionary<string, object> { ["username"] = user, ["password"] = "pw" });
+            Next(client, "registration_success");
+            client.EmitEvent("login", new Dictionary<string, object> { ["username"] = user, ["password"] = "pw" });
+            Next(client, "login_success");
+            return client;
+        }
+
+        private (Host host, OnlineGameSession game, WebSocketClient bob, string gameId) Match(string alice, string bob)
+        {
+            var host = TestHost.NewGame();
+            Connect(host);
+            Account(host, "Create Account", alice, "secret");
+            Account(host, "Login", alice, "secret");
+            var opponent = Opponent(bob);
+            host.Run("click Find Game");
+            opponent.EmitEvent("search_for_game", new Dictionary<string, object>());
+            var found = Next(opponent, "match_found");
+            Assert.True(host.TickUntil(() => Find.WindowStack.WindowOfType<Window_ChessOnline>() != null, realMs: 15000));
+            return (host, NetworkManager.Instance.CurrentOnlineGame, opponent, (string)found.Data["gameId"]);
+        }
+
+        [Fact]
+        public void RegisterAndLoginThroughTheWindowsRefuseTakenNameAndWrongPassword()
+        {
+            var host = TestHost.NewGame();
+            Assert.Contains("Connected to server", Connect(host));
+            Assert.Contains("Step 2: Login", Account(host, "Create Account", "carol", "secret"));
+            Assert.Contains("Username already taken", Account(host, "Create Account", "carol", "secret"));
+            host.Run("click Back to Login");
+            Assert.Contains("Login failed", Account(host, "Login", "carol", "wrong"));
+            Assert.Contains("Ready - carol", Account(host, "Login", "carol", "secret"));
+        }
+
+        [Fact]
+        public void MatchedAccountsSeeEachOthersMoves()
+        {
+            var (host, game, bob, gameId) = Match("dave", "erin");
+            if (game.IsPlayerWhiteOnline)
+            {
+                host.Run("click e2");
+                host.Run("click e4");
+                Assert.Equal("e2e4", Next(bob, "move_made").Data["move"]);
+            }
+            else
+            {
+                bob.EmitEvent("move", new Dictionary<string, object> { ["gameId"] = gameId, ["move"] = "e2e4" });
+                Assert.True(host.TickUntil(() => game.board.GetPiece(new Vector2i(4, 3)) != null, realMs: 15000));
+                Assert.Contains("[e4 P]", host.Run("windows"));
+            }
+        }
+
+        [Fact]
+        public void ResignationEndsGameWithEloChangeAndLeaderboardListsBoth()
+        {
+            var (host, game, bob, gameId) = Match("frank", "grace");
+            if (!game.IsPlayerWhiteOnline)
+            {
+                bob.EmitEvent("move", new Dictionary<string, object> { ["gameId"] = gameId, ["move"] = "e2e4" });
+                Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1), realMs: 15000));
+            }
+            host.Run("click Resign");
+            Next(bob, "game_over");
+            Assert.True(host.TickUntil(() => NetworkManager.Instance.CurrentUser.Elo < 1200, realMs: 15000));
+            host.Run("close Window_ChessOnline");
+            Connect(host);
+            host.Run("wait 500");
+            var lobby = host.Run("windows");
+            Assert.Contains("frank", lobby);
+            Assert.Contains("grace", lobby);
+        }
+    }
+}
