@@ -54,6 +54,47 @@ namespace RimChess.Tests
             Assert.Contains("Ranked", host.Run("inspect"));
         }
 
+        /// <summary>Sets up a game against Bob, then player1 mates from a loaded position (the engine is off, so player2 makes no move).</summary>
+        private static ChessGameSession MateByPlayer1(Host host, int modeOption)
+        {
+            Host.StopEngine();
+            TestHost.SetUpGame(host, "Alice", modeOption, "Bob");
+            var game = host.Table.CurrentGame;
+            Assert.True(host.TickUntil(() => !game.isPaused && !game.waitingForAIMove && game.totalMoves == 0, 3000));
+            game.board.LoadFromFEN(game.isPlayer1White ? "6k1/5ppp/8/8/8/8/8/R5K1 w - - 0 1" : "r5k1/8/8/8/8/8/5PPP/6K1 b - - 0 1");
+            int rank = game.isPlayer1White ? 0 : 7;
+            Assert.True(game.MakeMove(new ChessMove(new Vector2i(0, rank), new Vector2i(0, 7 - rank)), game.player1));
+            Assert.Equal(GameState.Checkmate, game.board.CurrentState);
+            return game;
+        }
+
+        private static bool HasThought(Pawn pawn, string def) => pawn.needs.mood.thoughts.memories.Memories.Any(m => m.def.defName == def);
+
+        [Fact]
+        public void RankedColonistGameToCheckmateGivesThoughtsEloAndSkill()
+        {
+            var host = TestHost.NewGame();
+            var game = MateByPlayer1(host, 3);
+            Assert.True(HasThought(game.player1, "ChessRankedVictory"));
+            Assert.True(HasThought(game.player2, "ChessRankedDefeat"));
+            var elo = DefDatabase<HediffDef>.GetNamed("ChessELORating");
+            Assert.True(game.player1.health.hediffSet.GetFirstHediffOfDef(elo).Severity > 0.2f);
+            Assert.True(game.player2.health.hediffSet.GetFirstHediffOfDef(elo).Severity < 0.2f);
+            Assert.True(game.player2.skills.GetSkill(SkillDefOf.Social).XpTotalEarned >= 100);
+        }
+
+        [Fact]
+        public void DeathMatchLoserIsStruckByLightning()
+        {
+            var host = TestHost.NewGame();
+            RimChessMod.Settings.enableDeathMatchMode = true;
+            var game = MateByPlayer1(host, 4);
+            Assert.True(HasThought(game.player2, "ChessDeathMatchDefeat"));
+            Assert.True(host.TickUntil(() => Find.LetterStack.LettersListForReading.Any(l => l.label == "Divine Chess Retribution")));
+            Assert.True(HasThought(host.PawnNamed("Carol"), "WitnessedDeathMatchLightning"));
+            Assert.Contains(Log.Lines, l => l.Contains("[fire] started"));
+        }
+
         [Fact]
         public void BoardWindowMakesMoveAndRefusesIllegalPick()
         {
