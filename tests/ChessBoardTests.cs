@@ -99,5 +99,18 @@ namespace RimChess.Tests
             Assert.Equal(fen, Play(fen, "").ToFEN());
             Assert.Equal(fen, Play(null, "e2e4 e7e5 g1f3 b8c6").ToFEN());
         }
+
+        [Fact]
+        public void EngineJsonRequestOutReplyInMissingFieldsKeepDefaults()
+        {
+            var request = new ChessAPIRequest { fen = "8/8/8/8/8/8/8/K6k w - - 0 1", depth = 5, searchmoves = "a1a2 a1b1" };
+            Assert.Equal("{\"fen\":\"8/8/8/8/8/8/8/K6k w - - 0 1\",\"variants\":1,\"depth\":5,\"maxThinkingTime\":50,\"searchmoves\":\"a1a2 a1b1\"}",
+                SimpleChessJsonParser.SerializeRequest(request));
+            var reply = SimpleChessJsonParser.ParseResponse("{\"text\":\"Move e2 to e4\", \"eval\": -0.35, \"move\":\"e2e4\", \"depth\":12, \"san\":\"e4\", \"lan\":\"e2e4\"}");
+            Assert.Equal(("e2e4", "e4", "e2e4", -0.35f, 12), (reply.move, reply.san, reply.lan, reply.eval, reply.depth));
+            var bare = SimpleChessJsonParser.ParseResponse("{\"move\":\"\", \"eval\":null}");
+            Assert.Equal((null, 0f, 0, null), (bare.move, bare.eval, bare.depth, bare.fen));
+            Assert.Null(SimpleChessJsonParser.ParseResponse(null));
+        }
     }
 }

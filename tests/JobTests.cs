@@ -96,6 +96,21 @@ namespace RimChess.Tests
         }
 
         [Fact]
+        public void ClockRunOutLosesOnTime()
+        {
+            Host.StopEngine();
+            Host host;
+            do { host = TestHost.NewGame(); TestHost.SetUpGame(host, "Alice", 2, null); }
+            while (!host.Table.CurrentGame.isPlayer1White);
+            var game = host.Table.CurrentGame;
+            Assert.True(host.TickUntil(() => !game.isPaused, 3000));
+            game.player1TimeRemaining = 30;
+            host.Run("tick 60");
+            Assert.Equal(GameState.Resigned, game.currentState);
+            Assert.True(HasThought(game.player1, "ChessDefeat"));
+        }
+
+        [Fact]
         public void BoardWindowMakesMoveAndRefusesIllegalPick()
         {
             Host.StopEngine();

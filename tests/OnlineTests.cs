@@ -94,6 +94,21 @@ namespace RimChess.Tests
         }
 
         [Fact]
+        public void LoginWindowValidatesServerUrl()
+        {
+            var host = TestHost.NewGame();
+            host.Run("menu Alice");
+            host.Run("choose 1");
+            host.Run("choose 1");
+            host.Run("type Server URL: = ftp://127.0.0.1:3100");
+            Assert.Contains("Protocol must be ws://", host.Run("windows"));
+            host.Run("type Server URL: = not a url");
+            Assert.DoesNotContain("Valid server URL format", host.Run("windows"));
+            host.Run($"type Server URL: = {server.Url}");
+            Assert.Contains("Valid server URL format", host.Run("windows"));
+        }
+
+        [Fact]
         public void RegisterAndLoginThroughTheWindowsRefuseTakenNameAndWrongPassword()
         {
             var host = TestHost.NewGame();
