@@ -31,7 +31,7 @@ namespace RimChess.Tests
         }
 
         [Fact]
-        public void EngineStoppedReportsErrorAndSessionMayRetry()
+        public void EngineStoppedAIMovesLocally()
         {
             var host = TestHost.NewGame();
             Host.StopEngine();
@@ -39,8 +39,52 @@ namespace RimChess.Tests
             TestHost.SetUpGame(host, "Alice", 2, null);
             var game = host.Table.CurrentGame;
             if (game.isPlayer1White) game.MakeMove(new ChessMove(new Vector2i(4, 1), new Vector2i(4, 3)), game.player1);
-            Assert.True(host.TickUntil(() => Log.Lines.Any(l => l.Contains("AI move failed"))));
-            Assert.True(host.TickUntil(() => !game.waitingForAIMove));
+            Assert.True(host.TickUntil(() => game.moveHistory.Any(m => m.StartsWith("AI:"))));
+            Assert.Contains(Log.Lines, l => l.Contains("the local AI moves instead"));
+        }
+
+        [Fact]
+        public void IntegrationOffAIAnswersEachMove()
+        {
+            var host = TestHost.NewGame();
+            RimChessMod.Settings.enableAPIIntegration = false;
+            try
+            {
+                TestHost.SetUpGame(host, "Alice", 2, null);
+                var game = host.Table.CurrentGame;
+                Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1) && !game.waitingForAIMove));
+                var move = Enumerable.Range(0, 64).SelectMany(i => game.board.GetLegalMoves(new Vector2i(i % 8, i / 8))).First();
+                Assert.True(game.MakeMove(move, game.player1));
+                Assert.True(host.TickUntil(() => game.moveHistory.Last().StartsWith("AI:") && game.CanPlayerMove(game.player1)));
+            }
+            finally { RimChessMod.Settings.enableAPIIntegration = true; }
+        }
+
+        private static (ChessMove move, string error) LocalMove(string fen)
+        {
+            var board = new ChessBoard();
+            board.LoadFromFEN(fen);
+            ChessMove move = null;
+            string error = null;
+            var steps = ChessAPIHandler.GetBestMoveCoroutine(board, null, m => move = m, e => error = e);
+            while (steps.MoveNext()) { }
+            return (move, error);
+        }
+
+        [Fact]
+        public void LocalAIPrefersMateThenBiggestCaptureAndReportsNoMove()
+        {
+            TestHost.NewGame();
+            RimChessMod.Settings.enableAPIIntegration = false;
+            try
+            {
+                Assert.Equal("a1a8", LocalMove("6k1/5ppp/8/7q/5N2/8/8/R5K1 w - - 0 1").move.ToAlgebraic());
+                Assert.Equal("f4h5", LocalMove("6k1/8/8/7q/5N2/8/p7/R5K1 w - - 0 1").move.ToAlgebraic());
+                var none = LocalMove("7k/5Q2/6K1/8/8/8/8/8 b - - 0 1");
+                Assert.Null(none.move);
+                Assert.NotNull(none.error);
+            }
+            finally { RimChessMod.Settings.enableAPIIntegration = true; }
         }
 
         [Fact]
@@ -54,13 +98,13 @@ namespace RimChess.Tests
             Assert.Contains("Ranked", host.Run("inspect"));
         }
 
-        /// <summary>Sets up a game against Bob, then player1 mates from a loaded position (the engine is off, so player2 makes no move).</summary>
+        /// <summary>Sets up a game against Bob, then player1 mates from a loaded position on player1's turn.</summary>
         private static ChessGameSession MateByPlayer1(Host host, int modeOption)
         {
             Host.StopEngine();
             TestHost.SetUpGame(host, "Alice", modeOption, "Bob");
             var game = host.Table.CurrentGame;
-            Assert.True(host.TickUntil(() => !game.isPaused && !game.waitingForAIMove && game.totalMoves == 0, 3000));
+            Assert.True(host.TickUntil(() => !game.isPaused && !game.waitingForAIMove && game.CanPlayerMove(game.player1), 3000));
             game.board.LoadFromFEN(game.isPlayer1White ? "6k1/5ppp/8/8/8/8/8/R5K1 w - - 0 1" : "r5k1/8/8/8/8/8/5PPP/6K1 b - - 0 1");
             int rank = game.isPlayer1White ? 0 : 7;
             Assert.True(game.MakeMove(new ChessMove(new Vector2i(0, rank), new Vector2i(0, 7 - rank)), game.player1));

@@ -1,7 +1,9 @@
 /*
  * Asks the outside chess-engine web API for the AI's move. The difficulty (an ELO) follows the
  * pawn's Intellectual skill within the settings' range, and sets the search depth and thinking
- * time. Replies are cached by position. Any failure goes to the caller's onError.
+ * time. Replies are cached by position. With the integration off, or when the engine gives no
+ * reply, no move or an illegal one, the AI picks a move locally; only a position without a legal
+ * move goes to the caller's onError.
  */
 using System;
 using System.Collections;
@@ -56,7 +58,7 @@ namespace RimChess.Chess
             var settings = RimChessMod.Settings;
             if (!settings.enableAPIIntegration)
             {
-                onError?.Invoke("Chess API integration is disabled");
+                MoveLocally(board, null, onMove, onError);
                 yield break;
             }
 
@@ -82,14 +84,14 @@ namespace RimChess.Chess
                     yield return null;
                 if (post.IsFaulted)
                 {
-                    onError?.Invoke($"No reply from {settings.chessApiUrl}: {post.Exception?.GetBaseException().Message}");
+                    MoveLocally(board, $"No reply from {settings.chessApiUrl}: {post.Exception?.GetBaseException().Message}", onMove, onError);
                     yield break;
                 }
                 var response = SimpleChessJsonParser.ParseResponse(post.Result);
                 moveText = response?.lan ?? response?.move;
                 if (string.IsNullOrEmpty(moveText))
                 {
-                    onError?.Invoke($"Reply holds no move: {response?.text ?? post.Result}");
+                    MoveLocally(board, $"Reply holds no move: {response?.text ?? post.Result}", onMove, onError);
                     yield break;
                 }
             }
@@ -99,7 +101,7 @@ namespace RimChess.Chess
                        ?? legal.FirstOrDefault(m => m.ToAlgebraic().Substring(0, 4) == moveText.Substring(0, Math.Min(4, moveText.Length)) && m.promotion == PieceType.Queen);
             if (move == null)
             {
-                onError?.Invoke($"Engine move {moveText} is not legal here");
+                MoveLocally(board, $"Engine move {moveText} is not legal here", onMove, onError);
                 yield break;
             }
             if (cache.Count < settings.maxCacheSize)
@@ -108,6 +110,35 @@ namespace RimChess.Chess
             if (settings.allowAIBlunders && Rand.Chance(settings.aiMistakeChance))
                 move = legal.RandomElement();
             onMove?.Invoke(move);
+        }
+
+        /// <summary>
+        /// The local AI: with improvedAI a mating move, else the capture of the most valuable
+        /// piece, else any legal move; without it a random legal move.
+        /// </summary>
+        private static void MoveLocally(ChessBoard board, string failure, Action<ChessMove> onMove, Action<string> onError)
+        {
+            if (failure != null)
+                Log.Warning($"RimChess: {failure}; the local AI moves instead");
+            var legal = AllLegalMoves(board);
+            if (legal.Count == 0)
+            {
+                onError?.Invoke("No legal move for the local AI");
+                return;
+            }
+            ChessMove move = null;
+            if (RimChessMod.Settings.improvedAI)
+            {
+                string fen = board.ToFEN();
+                move = legal.FirstOrDefault(m =>
+                       {
+                           var copy = new ChessBoard();
+                           copy.LoadFromFEN(fen);
+                           return copy.MakeMove(m) && copy.CurrentState == GameState.Checkmate;
+                       })
+                       ?? legal.Where(m => board.GetPiece(m.to) != null).OrderByDescending(m => (int)board.GetPiece(m.to).type).FirstOrDefault();
+            }
+            onMove?.Invoke(move ?? legal.RandomElement());
         }
 
         private static List<ChessMove> AllLegalMoves(ChessBoard board)
