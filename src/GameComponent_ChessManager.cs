@@ -909,6 +909,9 @@ namespace RimChess
             // rest of the class null-free.
             if (activeGames == null)
                 activeGames = new List<ChessGameSession>();
+            // The table saves the same session too; after loading both hold the table's copy.
+            if (Scribe.mode == LoadSaveMode.PostLoadInit)
+                activeGames = activeGames.Select(g => g.table?.CurrentGame?.gameId == g.gameId ? g.table.CurrentGame : g).ToList();
             
             // Don't save/load coroutines or delayed actions - they should be recreated as needed
             activeCoroutines = new List<Coroutine>();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using RimChess;
 using RimChessStart;
 using Xunit;
 
@@ -14,6 +15,11 @@ namespace RimChess.Tests
         public static Host NewGame()
         {
             lock (gate) Host.LoadMod(Program.FindRoot(), Config);
+            // Each test starts with the engine integration off (the AI moves locally) and the URL
+            // at a closed loopback port; a test that needs the engine turns it on and starts it.
+            Host.StopEngine();
+            RimChessMod.Settings.enableAPIIntegration = false;
+            RimChessMod.Settings.chessApiUrl = $"http://127.0.0.1:{Host.FreePort()}/v1";
             var host = new Host { SavePath = Path.Combine(Config, "save.xml") };
             host.NewGame();
             host.NewLog();

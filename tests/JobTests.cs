@@ -16,6 +16,7 @@ namespace RimChess.Tests
         public void GameAgainstAIGetsEngineMoves()
         {
             var host = TestHost.NewGame();
+            RimChessMod.Settings.enableAPIIntegration = true;
             Host.StartEngine();
             RimChessMod.Settings.allowAIBlunders = false;
             TestHost.SetUpGame(host, "Alice", 2, null);
@@ -34,8 +35,7 @@ namespace RimChess.Tests
         public void EngineStoppedAIMovesLocally()
         {
             var host = TestHost.NewGame();
-            Host.StopEngine();
-            RimChessMod.Settings.chessApiUrl = $"http://127.0.0.1:{Host.FreePort()}/v1";
+            RimChessMod.Settings.enableAPIIntegration = true;
             TestHost.SetUpGame(host, "Alice", 2, null);
             var game = host.Table.CurrentGame;
             if (game.isPlayer1White) game.MakeMove(new ChessMove(new Vector2i(4, 1), new Vector2i(4, 3)), game.player1);
@@ -48,16 +48,12 @@ namespace RimChess.Tests
         {
             var host = TestHost.NewGame();
             RimChessMod.Settings.enableAPIIntegration = false;
-            try
-            {
-                TestHost.SetUpGame(host, "Alice", 2, null);
-                var game = host.Table.CurrentGame;
-                Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1) && !game.waitingForAIMove));
-                var move = Enumerable.Range(0, 64).SelectMany(i => game.board.GetLegalMoves(new Vector2i(i % 8, i / 8))).First();
-                Assert.True(game.MakeMove(move, game.player1));
-                Assert.True(host.TickUntil(() => game.moveHistory.Last().StartsWith("AI:") && game.CanPlayerMove(game.player1)));
-            }
-            finally { RimChessMod.Settings.enableAPIIntegration = true; }
+            TestHost.SetUpGame(host, "Alice", 2, null);
+            var game = host.Table.CurrentGame;
+            Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1) && !game.waitingForAIMove));
+            var move = Enumerable.Range(0, 64).SelectMany(i => game.board.GetLegalMoves(new Vector2i(i % 8, i / 8))).First();
+            Assert.True(game.MakeMove(move, game.player1));
+            Assert.True(host.TickUntil(() => game.moveHistory.Last().StartsWith("AI:") && game.CanPlayerMove(game.player1)));
         }
 
         private static (ChessMove move, string error) LocalMove(string fen)
@@ -76,15 +72,11 @@ namespace RimChess.Tests
         {
             TestHost.NewGame();
             RimChessMod.Settings.enableAPIIntegration = false;
-            try
-            {
-                Assert.Equal("a1a8", LocalMove("6k1/5ppp/8/7q/5N2/8/8/R5K1 w - - 0 1").move.ToAlgebraic());
-                Assert.Equal("f4h5", LocalMove("6k1/8/8/7q/5N2/8/p7/R5K1 w - - 0 1").move.ToAlgebraic());
-                var none = LocalMove("7k/5Q2/6K1/8/8/8/8/8 b - - 0 1");
-                Assert.Null(none.move);
-                Assert.NotNull(none.error);
-            }
-            finally { RimChessMod.Settings.enableAPIIntegration = true; }
+            Assert.Equal("a1a8", LocalMove("6k1/5ppp/8/7q/5N2/8/8/R5K1 w - - 0 1").move.ToAlgebraic());
+            Assert.Equal("f4h5", LocalMove("6k1/8/8/7q/5N2/8/p7/R5K1 w - - 0 1").move.ToAlgebraic());
+            var none = LocalMove("7k/5Q2/6K1/8/8/8/8/8 b - - 0 1");
+            Assert.Null(none.move);
+            Assert.NotNull(none.error);
         }
 
         [Fact]
@@ -101,7 +93,6 @@ namespace RimChess.Tests
         /// <summary>Sets up a game against Bob, then player1 mates from a loaded position on player1's turn.</summary>
         private static ChessGameSession MateByPlayer1(Host host, int modeOption)
         {
-            Host.StopEngine();
             TestHost.SetUpGame(host, "Alice", modeOption, "Bob");
             var game = host.Table.CurrentGame;
             Assert.True(host.TickUntil(() => !game.isPaused && !game.waitingForAIMove && game.CanPlayerMove(game.player1), 3000));
@@ -142,7 +133,6 @@ namespace RimChess.Tests
         [Fact]
         public void ClockRunOutLosesOnTime()
         {
-            Host.StopEngine();
             Host host;
             do { host = TestHost.NewGame(); TestHost.SetUpGame(host, "Alice", 2, null); }
             while (!host.Table.CurrentGame.isPlayer1White);
@@ -157,7 +147,6 @@ namespace RimChess.Tests
         [Fact]
         public void BoardWindowMakesMoveAndRefusesIllegalPick()
         {
-            Host.StopEngine();
             Host host;
             do { host = TestHost.NewGame(); TestHost.SetUpGame(host, "Alice", 2, null); }
             while (!host.Table.CurrentGame.isPlayer1White);
@@ -184,16 +173,24 @@ namespace RimChess.Tests
         }
 
         [Fact]
-        public void SaveAndLoadKeepsGameInProgress()
+        public void SaveAndLoadKeepsPositionAndRunsClock()
         {
-            var host = TestHost.NewGame();
-            TestHost.SetUpGame(host, "Alice", 3, "Bob");
-            host.Run("tick 300");
-            var fen = host.Table.CurrentGame.board.ToFEN();
+            Host host;
+            do { host = TestHost.NewGame(); TestHost.SetUpGame(host, "Alice", 2, null); }
+            while (!host.Table.CurrentGame.isPlayer1White);
+            Assert.True(host.TickUntil(() => !host.Table.CurrentGame.isPaused, 3000));
+            var game = host.Table.CurrentGame;
+            Assert.True(game.MakeMove(new ChessMove(new Vector2i(4, 1), new Vector2i(4, 3)), game.player1));
+            Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1)));
+            var fen = game.board.ToFEN();
             host.Run("save");
             host.Run("load");
-            Assert.Equal(fen, host.Table.CurrentGame.board.ToFEN());
-            Assert.Same(host.PawnNamed("Alice"), host.Table.CurrentGame.player1);
+            game = host.Table.CurrentGame;
+            Assert.Equal(fen, game.board.ToFEN());
+            Assert.Same(host.PawnNamed("Alice"), game.player1);
+            int left = game.player1TimeRemaining;
+            host.Run("tick 600");
+            Assert.True(game.player1TimeRemaining < left);
         }
 
         [Fact]

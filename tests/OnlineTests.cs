@@ -112,7 +112,7 @@ namespace RimChess.Tests
         public void RegisterAndLoginThroughTheWindowsRefuseTakenNameAndWrongPassword()
         {
             var host = TestHost.NewGame();
-            Assert.Contains("Connected to server", Connect(host));
+            Assert.Contains("Server: Connected ✓", Connect(host));
             Assert.Contains("Step 2: Login", Account(host, "Create Account", "carol", "secret"));
             Assert.Contains("Username already taken", Account(host, "Create Account", "carol", "secret"));
             host.Run("click Back to Login");

@@ -1320,6 +1320,11 @@ namespace RimChess.Chess
             Scribe_Values.Look(ref lastMoveTick, "lastMoveTick");
             Scribe_Values.Look(ref waitingForAIMove, "waitingForAIMove", false);
             Scribe_Values.Look(ref gameId, "gameId");
+            // The board is kept as its FEN: pieces, side to move, castling and en passant.
+            string boardFEN = board?.ToFEN();
+            Scribe_Values.Look(ref boardFEN, "boardFEN");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && boardFEN != null)
+                board.LoadFromFEN(boardFEN);
             
             // Timer fields
             Scribe_Values.Look(ref timeControlMinutes, "timeControlMinutes");
