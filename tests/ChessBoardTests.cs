@@ -58,6 +58,9 @@ namespace RimChess.Tests
             var mate = Play(null, "f2f3 e7e5 g2g4 d8h4");
             Assert.Equal(GameState.Checkmate, mate.CurrentState);
             Assert.Equal(PieceColor.Black, mate.GetWinner());
+            var resigned = Play(null, "e2e4");
+            resigned.Resign(PieceColor.White);
+            Assert.Equal(PieceColor.Black, resigned.GetWinner());
             Assert.Equal(GameState.Stalemate, Play("7k/8/6K1/5Q2/8/8/8/8 w - - 0 1", "f5f7").CurrentState);
             Assert.Equal(GameState.Draw, Play("8/8/8/8/8/2k5/8/Kn6 w - - 0 1", "a1b1").CurrentState);
             Assert.Equal(GameState.Draw, Play("4k3/8/8/8/8/8/8/R3K3 w - - 99 60", "a1a2").CurrentState);

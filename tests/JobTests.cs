@@ -182,12 +182,20 @@ namespace RimChess.Tests
             var game = host.Table.CurrentGame;
             Assert.True(game.MakeMove(new ChessMove(new Vector2i(4, 1), new Vector2i(4, 3)), game.player1));
             Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1)));
+            // Saved while the AI's request is still out: after loading, the AI is asked again.
+            RimChessMod.Settings.enableAPIIntegration = true;
+            Assert.True(game.MakeMove(new ChessMove(new Vector2i(3, 1), new Vector2i(3, 3)), game.player1));
             var fen = game.board.ToFEN();
             host.Run("save");
             host.Run("load");
             game = host.Table.CurrentGame;
             Assert.Equal(fen, game.board.ToFEN());
             Assert.Same(host.PawnNamed("Alice"), game.player1);
+            host.Run("wait 2000");
+            Assert.Equal(PieceColor.White, game.board.CurrentPlayer);
+            Assert.Contains("Return to chess game", host.Run("menu Alice"));
+            host.Run("choose 1");
+            Assert.True(host.TickUntil(() => !game.isPaused, 3000));
             int left = game.player1TimeRemaining;
             host.Run("tick 600");
             Assert.True(game.player1TimeRemaining < left);

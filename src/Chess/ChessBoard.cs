@@ -1097,7 +1097,7 @@ namespace RimChess.Chess
                 }
 
                 // Update move counters
-                if (piece.type == PieceType.Pawn || capturedPiece != null || move.isEnPassant)
+                if (piece.type == PieceType.Pawn || move.promotion.HasValue || capturedPiece != null || move.isEnPassant)
                     halfMoveClock = 0;
                 else
                     halfMoveClock++;
@@ -1107,8 +1107,9 @@ namespace RimChess.Chess
                 if (currentPlayer == PieceColor.Black)
                     fullMoveNumber++;
 
-                // Store captured piece in move for undo functionality
-                move.capturedPiece = capturedPiece;
+                // Store captured piece in move for undo functionality; en passant stored its pawn above
+                if (!move.isEnPassant)
+                    move.capturedPiece = capturedPiece;
 
                 // Add to move history
                 moveHistory.Add(move);
@@ -1431,19 +1432,22 @@ namespace RimChess.Chess
             return false;
         }
 
+        private PieceColor resignedPlayer;
+
         /// <summary>
-        /// Only logs and sets the state. The argument goes into the log but is not stored, and
-        /// UpdateGameState later leaves Resigned in place.
+        /// Logs, stores the resigning side for GetWinner and sets the state. UpdateGameState later
+        /// leaves Resigned in place.
         /// </summary>
         public void Resign(PieceColor resigningPlayer)
         {
             Log.Message($"RimChess: {resigningPlayer} player resigned");
+            resignedPlayer = resigningPlayer;
             currentState = GameState.Resigned;
         }
 
         /// <summary>
-        /// Meaningful only for Checkmate and Resigned, where the side not to move wins. For
-        /// Resigned, that means the side to move loses, whoever called Resign. Every other state,
+        /// Meaningful only for Checkmate, where the side not to move wins, and Resigned, where the
+        /// side that did not resign wins. Every other state,
         /// including draws and games still running, returns White, so callers must check the state
         /// first.
         /// </summary>
@@ -1456,7 +1460,7 @@ namespace RimChess.Chess
             }
             if (currentState == GameState.Resigned)
             {
-                return currentPlayer == PieceColor.White ? PieceColor.Black : PieceColor.White;
+                return resignedPlayer == PieceColor.White ? PieceColor.Black : PieceColor.White;
             }
             return PieceColor.White; // Default for draws/stalemates
         }
@@ -1590,8 +1594,8 @@ namespace RimChess.Chess
         /// <summary>
         /// Replaces the position from FEN text that has at least four space-separated fields. The
         /// two counters default to 0 and 1 when they are missing, and any side field other than 'w'
-        /// makes Black the side to move. Empty input, or fewer than four fields, only logs a
-        /// warning and returns. Parsing exceptions, such as a counter that is not a number, are
+        /// makes Black the side to move. Empty input, fewer than four fields or a placement
+        /// without eight ranks only logs a warning and returns. Parsing exceptions, such as a counter that is not a number, are
         /// logged and reset the board with InitializeBoard.
         /// </summary>
         public void LoadFromFEN(string fen)
@@ -1611,18 +1615,18 @@ namespace RimChess.Chess
                     return;
                 }
 
-                // Clear board first
-                for (int x = 0; x < 8; x++)
-                    for (int y = 0; y < 8; y++)
-                        board[x, y] = null;
-
-                // Parse board
+                // Parse board; a placement without eight ranks leaves the position untouched
                 string[] ranks = parts[0].Split('/');
                 if (ranks.Length != 8)
                 {
                     Log.Warning($"RimChess: Invalid FEN board format: {parts[0]}");
                     return;
                 }
+
+                // Clear board first
+                for (int x = 0; x < 8; x++)
+                    for (int y = 0; y < 8; y++)
+                        board[x, y] = null;
 
                 // FEN lists rank 8 first, so board rank y reads ranks[7 - y].
                 for (int y = 0; y < 8; y++)
@@ -1702,7 +1706,8 @@ namespace RimChess.Chess
 
                 // FEN holds no hasMoved flags, so UpdateMovedStatusFromPosition derives them
                 // first. Then UpdateGameState judges check, mate or draw for the loaded side to
-                // move.
+                // move; a resignation or abandonment of the old position does not carry over.
+                currentState = GameState.InProgress;
                 UpdateGameState();
                 Log.Message($"RimChess: Successfully loaded board from FEN: {fen}");
             }

@@ -625,12 +625,13 @@ namespace RimChess.Chess
             }
             else
             {
-                // On a rejected move nothing is retried here; the turn stays with the opponent
-                // until another AI request is made.
+                // A rejected move is asked for again, so the turn does not stay with the opponent.
                 if (move == null)
                     Log.Warning("RimChess: AI provided null move");
                 else
                     Log.Warning($"RimChess: AI provided invalid move: {move.from} to {move.to}");
+                if (!board.IsGameEnded())
+                    StartAIMove();
             }
         }
 
@@ -768,6 +769,7 @@ namespace RimChess.Chess
                     var intellectualSkill = winner.skills?.GetSkill(SkillDefOf.Intellectual);
                     if (intellectualSkill != null)
                     {
+                        int levelBefore = intellectualSkill.Level;
                         intellectualSkill.Learn(totalIntellectualXP);
                         DebugLog($"{winner.Name} gained {totalIntellectualXP} intellectual XP for winning chess game!");
                         
@@ -776,11 +778,11 @@ namespace RimChess.Chess
                             new TargetInfo(winner), MessageTypeDefOf.PositiveEvent);
                         
                         // Level up notification if they gained significant skill
-                        if (intellectualSkill.xpSinceLastLevel >= intellectualSkill.XpRequiredForLevelUp)
+                        if (intellectualSkill.Level > levelBefore)
                         {
-                            // Compared after Learn has run; when it fires, the message shows the
-                            // current level plus one.
-                            Messages.Message($"🎓 {winner.Name.ToStringShort} intellectual skill increased to level {intellectualSkill.Level + 1}!", 
+                            // Learn has already applied the level-up, so the message shows the
+                            // level reached.
+                            Messages.Message($"🎓 {winner.Name.ToStringShort} intellectual skill increased to level {intellectualSkill.Level}!", 
                                 new TargetInfo(winner), MessageTypeDefOf.PositiveEvent);
                         }
                     }
@@ -1319,6 +1321,12 @@ namespace RimChess.Chess
             Scribe_Values.Look(ref startTick, "startTick");
             Scribe_Values.Look(ref lastMoveTick, "lastMoveTick");
             Scribe_Values.Look(ref waitingForAIMove, "waitingForAIMove", false);
+            // No coroutine survives a load: the session the table holds asks for that AI move again.
+            if (Scribe.mode == LoadSaveMode.PostLoadInit && waitingForAIMove && table?.CurrentGame == this)
+            {
+                waitingForAIMove = false;
+                StartAIMove();
+            }
             Scribe_Values.Look(ref gameId, "gameId");
             // The board is kept as its FEN: pieces, side to move, castling and en passant.
             string boardFEN = board?.ToFEN();
