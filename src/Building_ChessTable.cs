@@ -44,11 +44,15 @@ namespace RimChess
         /// begins.
         /// </summary>
         private int lastPlayerCheckTick = 0;
+        /// <summary>Tick at which the pending setup began; the setup is cancelled 7200 ticks later.</summary>
+        private int setupStartTick = 0;
         /// <summary>
         /// Maps each player to the chair they should walk to. A pawn with no entry uses the table's
         /// interaction cell instead.
         /// </summary>
         private Dictionary<Pawn, Building> assignedChairs = new Dictionary<Pawn, Building>();
+        private List<Pawn> chairPawnsWorkingList;
+        private List<Building> chairsWorkingList;
         private HashSet<Pawn> pawnsWithJobs = new HashSet<Pawn>(); // Track which pawns have started their jobs
 
         /// <summary>
@@ -107,7 +111,7 @@ namespace RimChess
                     currentGame?.UpdatePausedState();
                 }
 
-                if (waitingForPlayers && pendingPlayer != null && Find.TickManager.TicksGame - lastPlayerCheckTick > 7200)
+                if (waitingForPlayers && pendingPlayer != null && Find.TickManager.TicksGame - setupStartTick > 7200)
                 {
                     DebugLog("Players did not arrive for chess setup. Cleaning up...");
                     CancelGameSetup();
@@ -301,6 +305,7 @@ namespace RimChess
             // state until the setup starts or is reset.
             waitingForPlayers = true;
             lastPlayerCheckTick = Find.TickManager.TicksGame;
+            setupStartTick = lastPlayerCheckTick;
 
             DebugLog($"Opening settings dialog for {player.Name} vs {opponent?.Name?.ToStringShort ?? "AI"}. Setting waitingForPlayers=true.");
             Find.WindowStack.Add(new Window_ChessGameSettings(this, player, opponent, mode));
@@ -329,6 +334,7 @@ namespace RimChess
             pendingGameMode = mode;
             waitingForPlayers = true;
             lastPlayerCheckTick = Find.TickManager.TicksGame;
+            setupStartTick = lastPlayerCheckTick;
             
             DebugLog($"Starting game setup: {player.Name} vs {opponent?.Name?.ToStringShort ?? "AI"}");
             
@@ -720,12 +726,13 @@ namespace RimChess
             // as references to objects the map saves itself.
             Scribe_Deep.Look(ref currentGame, "currentGame");
             Scribe_Values.Look(ref waitingForPlayers, "waitingForPlayers");
+            Scribe_Values.Look(ref setupStartTick, "setupStartTick");
             Scribe_References.Look(ref pendingPlayer, "pendingPlayer");
             Scribe_References.Look(ref pendingOpponent, "pendingOpponent");
             Scribe_Values.Look(ref pendingGameMode, "pendingGameMode");
-            // Both keys and values are saved as references. This needs the pawns and chair
-            // buildings to exist in the same save.
-            Scribe_Collections.Look(ref assignedChairs, "assignedChairs", LookMode.Reference, LookMode.Reference);
+            // Both keys and values are saved as references, loaded through the two working lists.
+            // This needs the pawns and chair buildings to exist in the same save.
+            Scribe_Collections.Look(ref assignedChairs, "assignedChairs", LookMode.Reference, LookMode.Reference, ref chairPawnsWorkingList, ref chairsWorkingList);
             
             // After loading, a missing chair map is replaced with an empty one. pawnsWithJobs is
             // not written to the save, so it starts empty after load.

@@ -96,7 +96,7 @@ namespace RimChess
             var aiDifficulty = ChessAPIHandler.GetAIDifficulty(pawn);
             var jobDef = pawn.jobs?.curJob?.def;
             var currentJob = jobDef?.defName ?? "None";
-            Log.Message($"=== RimChess Debug: {pawn.Name.ToStringShort} Chess Stats ===");
+            Log.Message($"=== RimChess Debug: {pawn.Name?.ToStringShort ?? pawn.LabelShort} Chess Stats ===");
             // A pawn without skills reports level 0.
             Log.Message($"Intellectual Skill: {intellectualSkill?.Level ?? 0}/20");
             // Rating is severity × 1000, truncated, plus 1000: severity 0.2 gives 1200 and 1.4
@@ -139,7 +139,7 @@ namespace RimChess
             Log.Message($"Current player: {game.GetCurrentPlayer()?.Name?.ToStringShort ?? "AI"}");
             Log.Message($"Board FEN: {game.board.ToFEN()}");
             Log.Message($"Game state: {game.board.CurrentState}");
-            if (game.IsAIGame || game.player2 != null)
+            if (game.IsAIGame)
             {
                 Log.Message("Requesting AI move...");
             }
@@ -161,7 +161,7 @@ namespace RimChess
                 // Only pawns that actually carry the hediff are counted.
                 if (eloHediff != null)
                 {
-                    pawn.health.hediffSet.hediffs.Remove(eloHediff);
+                    pawn.health.RemoveHediff(eloHediff);
                     clearedCount++;
                 }
             }
@@ -179,14 +179,14 @@ namespace RimChess
             var existingHediff = pawn.health?.hediffSet?.GetFirstHediffOfDef(DefDatabase<HediffDef>.GetNamed("ChessELORating", true));
             if (existingHediff != null)
             {
-                pawn.health.hediffSet.hediffs.Remove(existingHediff);
+                pawn.health.RemoveHediff(existingHediff);
             }
             var eloHediffDef = DefDatabase<HediffDef>.GetNamed("ChessELORating", true);
             if (eloHediffDef != null)
             {
                 var hediff = HediffMaker.MakeHediff(eloHediffDef, pawn);
                 hediff.Severity = 1.4f; // 2400 ELO master level
-                pawn.health.hediffSet.hediffs.Add(hediff);
+                pawn.health.AddHediff(hediff);
                 Messages.Message($"RimChess Debug: Set {pawn.Name.ToStringShort} ELO to 2400 (Master)", 
                     new TargetInfo(pawn), MessageTypeDefOf.PositiveEvent);
                 Log.Message($"RimChess Debug: Set {pawn.Name.ToStringShort} ELO to 2400");

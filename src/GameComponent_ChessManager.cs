@@ -81,14 +81,6 @@ namespace RimChess
             // and so on after each load, not on absolute game ticks.
             gameCleanupTicks++;
             
-            // Handle hotkeys
-            if (RimChessMod.Settings?.enableHotkeys ?? true)
-            {
-                // A null settings object leaves hotkeys on, the opposite default from debug
-                // logging.
-                HandleHotkeys();
-            }
-            
             // Process pending job assignments
             ProcessPendingJobAssignments();
             
@@ -141,6 +133,20 @@ namespace RimChess
         }
         
         /// <summary>
+        /// The interface pass, where the key event is present; it runs while paused too.
+        /// </summary>
+        public override void GameComponentOnGUI()
+        {
+            // Handle hotkeys
+            if (RimChessMod.Settings?.enableHotkeys ?? true)
+            {
+                // A null settings object leaves hotkeys on, the opposite default from debug
+                // logging.
+                HandleHotkeys();
+            }
+        }
+        
+        /// <summary>
         /// Handle hotkeys for quick access to online chess
         /// </summary>
         private void HandleHotkeys()
@@ -155,8 +161,7 @@ namespace RimChess
                 // Ctrl+Shift+C to open online chess
                 if (Event.current.control && Event.current.shift && Event.current.keyCode == KeyCode.C)
                 {
-                    // Polled from the tick rather than OnGUI, so it acts only when Unity's current
-                    // IMGUI event is a key-down at the moment the tick runs.
+                    // Read in the OnGUI pass, where Unity's current IMGUI event is the key-down.
                     DebugLog("Hotkey pressed: Ctrl+Shift+C - Opening online chess window");
                     OpenOnlineChessWindow();
                     Event.current.Use(); // Consume the event to prevent other systems from seeing it
@@ -913,12 +918,14 @@ namespace RimChess
             if (Scribe.mode == LoadSaveMode.PostLoadInit)
                 activeGames = activeGames.Select(g => g.table?.CurrentGame?.gameId == g.gameId ? g.table.CurrentGame : g).ToList();
             
-            // Don't save/load coroutines or delayed actions - they should be recreated as needed
-            activeCoroutines = new List<Coroutine>();
-            // These resets also run when saving, so delayed actions queued before a save are
-            // discarded in the running game too.
-            pendingJobAssignments = new List<DelayedJobAssignment>();
-            pendingWindowOpenings = new List<DelayedWindowOpening>();
+            // Don't save/load coroutines or delayed actions - they should be recreated as needed.
+            // They are reset only when loading, so those running or queued at a save go on.
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                activeCoroutines = new List<Coroutine>();
+                pendingJobAssignments = new List<DelayedJobAssignment>();
+                pendingWindowOpenings = new List<DelayedWindowOpening>();
+            }
             
             // Also logged on save, where the count is the number of sessions written.
             DebugLog($"ExposeData: {activeGames.Count} games loaded");

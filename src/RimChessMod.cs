@@ -391,8 +391,8 @@ namespace RimChess
             Settings.minAIDifficulty = (int)listing.Slider(Settings.minAIDifficulty, 200, 1500);
             
             listing.Label($"Maximum AI Difficulty: {Settings.maxAIDifficulty}");
-            // Maximum picked from 800 to 3000 and truncated the same way.
-            Settings.maxAIDifficulty = (int)listing.Slider(Settings.maxAIDifficulty, 800, 3000);
+            // Maximum picked from 800, or the minimum if higher, to 3000 and truncated the same way.
+            Settings.maxAIDifficulty = (int)listing.Slider(Settings.maxAIDifficulty, Mathf.Max(800, Settings.minAIDifficulty), 3000);
             
             listing.Gap();
             

@@ -444,7 +444,8 @@ namespace RimChess
             DebugLog("Game cancelled from settings dialog");
             gameStarted = false; // Explicitly mark as not started
             table.CancelGameSetup();
-            Close(true);
+            // The base Close, so the override does not cancel the setup a second time.
+            base.Close(true);
         }
         
         /// <summary>

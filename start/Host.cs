@@ -129,6 +129,7 @@ namespace RimChessStart
             MonoBehaviour.RunFrame();
             LongEventHandler.RunQueued();
             foreach (var c in Current.Game.components) c.GameComponentUpdate();
+            foreach (var c in Current.Game.components) c.GameComponentOnGUI();
             Find.WindowStack.DrawAll();
         }
 

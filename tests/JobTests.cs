@@ -88,6 +88,17 @@ namespace RimChess.Tests
             Assert.Equal("PlayChess", host.PawnNamed("Alice").jobs.curJob.def.defName);
             Assert.Equal("ChessPartner", host.PawnNamed("Bob").jobs.curJob.def.defName);
             Assert.Contains("Ranked", host.Run("inspect"));
+            // A setup left waiting (saved with the settings window open) is cancelled after 7200 ticks.
+            host = TestHost.NewGame();
+            host.Run("menu Alice");
+            host.Run("choose 1");
+            host.Run("choose 3");
+            host.Run("choose 3");
+            host.Run("save");
+            host.Run("load");
+            Assert.True(host.Table.IsWaitingForPlayers);
+            host.Run("tick 7300");
+            Assert.False(host.Table.IsWaitingForPlayers);
         }
 
         /// <summary>Sets up a game against Bob, then player1 mates from a loaded position on player1's turn.</summary>
@@ -191,6 +202,7 @@ namespace RimChess.Tests
             game = host.Table.CurrentGame;
             Assert.Equal(fen, game.board.ToFEN());
             Assert.Same(host.PawnNamed("Alice"), game.player1);
+            Assert.NotNull(host.Table.GetAssignedChair(game.player1));
             host.Run("wait 2000");
             Assert.Equal(PieceColor.White, game.board.CurrentPlayer);
             Assert.Contains("Return to chess game", host.Run("menu Alice"));

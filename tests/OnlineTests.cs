@@ -106,6 +106,11 @@ namespace RimChess.Tests
             Assert.DoesNotContain("Valid server URL format", host.Run("windows"));
             host.Run($"type Server URL: = {server.Url}");
             Assert.Contains("Valid server URL format", host.Run("windows"));
+            // Ctrl+Shift+C opens online chess from the interface pass, with no tick.
+            Find.WindowStack.Windows.ToList().ForEach(w => w.Close());
+            UnityEngine.Event.current = new UnityEngine.Event { type = UnityEngine.EventType.KeyDown, control = true, shift = true, keyCode = UnityEngine.KeyCode.C };
+            host.Frame();
+            Assert.Contains("Server URL:", host.Run("windows"));
         }
 
         [Fact]

@@ -180,7 +180,24 @@ namespace Verse
             }
         }
 
+        /// <summary>As in the host, a dictionary with reference keys or values loads only through the working-list form.</summary>
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode)
+        {
+            if ((keyLookMode == LookMode.Reference || valueLookMode == LookMode.Reference) && Scribe.mode != LoadSaveMode.Saving)
+            {
+                if (Scribe.mode == LoadSaveMode.LoadingVars)
+                {
+                    Log.Error($"Scribe: dictionary '{label}' holds references and was loaded without working lists; it stays empty");
+                    dict = null;
+                }
+                return;
+            }
+            List<K> keys = null;
+            List<V> values = null;
+            Look(ref dict, label, keyLookMode, valueLookMode, ref keys, ref values);
+        }
+
+        public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode, ref List<K> keysWorkingList, ref List<V> valuesWorkingList)
         {
             bool refs = keyLookMode == LookMode.Reference || valueLookMode == LookMode.Reference;
             if (Scribe.mode == LoadSaveMode.Saving)

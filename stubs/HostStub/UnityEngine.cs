@@ -64,7 +64,7 @@ namespace UnityEngine
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout }
+    public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout, Used }
     public enum KeyCode { None, C, H }
 
     public class GUIStyleState { public Color textColor; }
@@ -86,7 +86,7 @@ namespace UnityEngine
         public EventType type;
         public KeyCode keyCode;
         public bool control, shift;
-        public void Use() { current = null; }
+        public void Use() { type = EventType.Used; }
     }
 
     public static class GUI

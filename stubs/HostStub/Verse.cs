@@ -292,6 +292,7 @@ namespace Verse
     {
         public virtual void GameComponentTick() { }
         public virtual void GameComponentUpdate() { }
+        public virtual void GameComponentOnGUI() { }
         public virtual void FinalizeInit() { }
         public virtual void ExposeData() { }
     }
@@ -411,6 +412,10 @@ namespace Verse
             hediff.pawn = pawn;
             hediffSet.hediffs.Add(hediff);
             Log.Message($"[health] {pawn.LabelShort} gains {hediff.def?.defName} ({hediff.Severity:0.##})");
+        }
+        public void RemoveHediff(Hediff hediff)
+        {
+            if (hediffSet.hediffs.Remove(hediff)) Log.Message($"[health] {pawn.LabelShort} loses {hediff.def?.defName}");
         }
     }
 }
