@@ -21,10 +21,16 @@ namespace RimChess.Tests
         public GameServer()
         {
             int port = Host.FreePort();
-            server = Process.Start(new ProcessStartInfo("node", $"server/server.js {port}")
+            server = Start(port);
+            Url = $"ws://127.0.0.1:{port}";
+        }
+
+        public static Process Start(int port)
+        {
+            var server = Process.Start(new ProcessStartInfo("node", $"server/server.js {port}")
             { WorkingDirectory = Path.Combine(Program.FindRoot(), "stubs"), RedirectStandardOutput = true, UseShellExecute = false });
             while (server.StandardOutput.ReadLine()?.Contains("listening") == false) { }
-            Url = $"ws://127.0.0.1:{port}";
+            return server;
         }
 
         public void Dispose() => server.Kill(true);
@@ -56,6 +62,13 @@ namespace RimChess.Tests
             host.Run($"click {command}");
             host.Run("wait 800");
             return host.Run("windows");
+        }
+
+        private static bool Until(Func<bool> condition, int ms = 15000)
+        {
+            for (var watch = Stopwatch.StartNew(); !condition(); Thread.Sleep(10))
+                if (watch.ElapsedMilliseconds > ms) return false;
+            return true;
         }
 
         private static SocketIOEvent Next(WebSocketClient client, string name)
@@ -122,7 +135,77 @@ namespace RimChess.Tests
             Assert.Contains("Username already taken", Account(host, "Create Account", "carol", "secret"));
             host.Run("click Back to Login");
             Assert.Contains("Login failed", Account(host, "Login", "carol", "wrong"));
+            // The reply is handled while a window pauses the game.
+            Find.WindowStack.Add(new PauseWindow());
             Assert.Contains("Ready - carol", Account(host, "Login", "carol", "secret"));
+        }
+
+        private class PauseWindow : Window
+        {
+            public PauseWindow() { forcePause = true; }
+            public override void DoWindowContents(UnityEngine.Rect inRect) { }
+        }
+
+        [Fact]
+        public void ClientReconnectsWhenTheServerComesBack()
+        {
+            TestHost.NewGame();
+            int port = Host.FreePort();
+            var client = new WebSocketClient();
+            // Nothing listens yet: the first connect fails and the client keeps trying.
+            Assert.False(client.ConnectAsync($"ws://127.0.0.1:{port}").Result);
+            var server = GameServer.Start(port);
+            Assert.True(Until(() => client.IsConnected));
+            // The server goes and comes back: the first reconnect attempt (after 2 s) gets in.
+            server.Kill(true);
+            Assert.True(Until(() => !client.IsConnected));
+            server = GameServer.Start(port);
+            try { Assert.True(Until(() => client.IsConnected, 4500)); }
+            finally { server.Kill(true); client.DisconnectAsync().Wait(); }
+        }
+
+        [Fact]
+        public void MateGivesOneResultAndCountsEachMoveOnce()
+        {
+            // The local side mates, so the server's echo and game over both follow the local mate.
+            (Host host, OnlineGameSession game, WebSocketClient bob, string gameId) match;
+            int n = 0;
+            do match = Match("henry" + n, "iris" + n++); while (match.game.IsPlayerWhiteOnline);
+            var (host, game, bob, gameId) = match;
+            var plies = new[] { "f2f3", "e7e5", "g2g4", "d8h4" };
+            for (int i = 0; i < plies.Length; i++)
+            {
+                string uci = plies[i];
+                if ((i % 2 == 0) == game.IsPlayerWhiteOnline)
+                {
+                    Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1), realMs: 15000));
+                    Assert.True(game.MakeMove(new ChessMove(new Vector2i(uci[0] - 'a', uci[1] - '1'), new Vector2i(uci[2] - 'a', uci[3] - '1')), game.player1));
+                }
+                else bob.EmitEvent("move", new Dictionary<string, object> { ["gameId"] = gameId, ["move"] = uci });
+                while ((string)Next(bob, "move_made").Data["move"] != uci) { }
+            }
+            Next(bob, "game_over");
+            Assert.True(host.TickUntil(() => NetworkManager.Instance.CurrentUser.Elo != 1200, realMs: 15000));
+            Assert.Single(game.player1.needs.mood.thoughts.memories.Memories, m => m.def.defName.StartsWith("ChessRanked"));
+            Assert.Equal(4, game.totalMoves);
+        }
+
+        [Fact]
+        public void LocalClockRunningOutLosesOnce()
+        {
+            var (host, game, bob, gameId) = Match("jack", "kate");
+            if (!game.IsPlayerWhiteOnline)
+            {
+                bob.EmitEvent("move", new Dictionary<string, object> { ["gameId"] = gameId, ["move"] = "e2e4" });
+                Assert.True(host.TickUntil(() => game.CanPlayerMove(game.player1), realMs: 15000));
+            }
+            game.player1TimeRemaining = 1;
+            host.Run("tick 5");
+            int rank = game.IsPlayerWhiteOnline ? 1 : 6;
+            game.MakeMove(new ChessMove(new Vector2i(3, rank), new Vector2i(3, rank == 1 ? 3 : 4)), game.player1);
+            Next(bob, "game_over");
+            Assert.True(host.TickUntil(() => NetworkManager.Instance.CurrentUser.Elo < 1200, realMs: 15000));
+            Assert.Single(game.player1.needs.mood.thoughts.memories.Memories, m => m.def.defName == "ChessRankedDefeat");
         }
 
         [Fact]

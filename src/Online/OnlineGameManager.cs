@@ -20,7 +20,7 @@ namespace RimChess.Online
         private OnlineGameSession currentOnlineGame;
 
         // Server configuration
-        private const string DEFAULT_SERVER_URL = "http://203.0.113.10:3030";
+        private const string DEFAULT_SERVER_URL = "https://203.0.113.10:3030";
         private string serverUrl = DEFAULT_SERVER_URL;
         private LeaderboardDataWithTimestamp lastReceivedLeaderboardData;
 
@@ -50,6 +50,8 @@ namespace RimChess.Online
 
         public NetworkManager(Game game) : base()
         {
+            // The component of the previous game lets its connection go.
+            instance?.webSocket?.DisconnectAsync();
             instance = this;
             webSocket = new WebSocketClient();
             
@@ -58,9 +60,10 @@ namespace RimChess.Online
             webSocket.OnDisconnected += OnWebSocketDisconnected;
         }
 
-        public override void GameComponentTick()
+        // Every frame, paused or not, so replies are handled while the game is paused.
+        public override void GameComponentUpdate()
         {
-            base.GameComponentTick();
+            base.GameComponentUpdate();
             ProcessIncomingEvents();
         }
 
@@ -413,6 +416,8 @@ namespace RimChess.Online
             // Handle game end in move data
             if (data.TryGetValue("gameEnd", out object gameEndObj) && gameEndObj != null)
             {
+                // The ending move still reaches the board before the game over.
+                OnMoveReceived?.Invoke(moveData);
                 HandleGameOver(gameEndObj as Dictionary<string, object>);
                 return;
             }
@@ -470,8 +475,8 @@ namespace RimChess.Online
                 ResignedPlayer = GetStringValue(data, "resignedPlayer", ""),
                 WinnerEloChange = GetIntValue(data, "winnerEloChange", 0),
                 LoserEloChange = GetIntValue(data, "loserEloChange", 0),
-                WinnerNewElo = GetIntValue(data, "winnerNewElo", 0),
-                LoserNewElo = GetIntValue(data, "loserNewElo", 0),
+                WinnerNewElo = data.ContainsKey("winnerNewElo") ? GetIntValue(data, "winnerNewElo", 0) : (int?)null,
+                LoserNewElo = data.ContainsKey("loserNewElo") ? GetIntValue(data, "loserNewElo", 0) : (int?)null,
                 GameDuration = GetStringValue(data, "gameDuration", ""),
                 TotalMoves = GetIntValue(data, "totalMoves", 0),
                 FinalFen = GetStringValue(data, "finalFen", ""),
@@ -646,12 +651,13 @@ namespace RimChess.Online
                     };
                 }
 
-                // Request leaderboard from server
+                // Request leaderboard from server; only the reply carrying this id answers it
+                string requestId = Guid.NewGuid().ToString();
                 var leaderboardRequest = new Dictionary<string, object>
                 {
                     ["limit"] = limit,
                     ["offset"] = offset,
-                    ["requestId"] = Guid.NewGuid().ToString()
+                    ["requestId"] = requestId
                 };
 
                 webSocket.EmitEvent("request_leaderboard", leaderboardRequest);
@@ -669,7 +675,7 @@ namespace RimChess.Online
                     elapsed += 0.1f;
 
                     // Check if leaderboard data was received
-                    if (lastReceivedLeaderboardData != null && 
+                    if (lastReceivedLeaderboardData != null && lastReceivedLeaderboardData.RequestId == requestId &&
                         DateTime.Now.Subtract(lastReceivedLeaderboardData.ReceivedAt).TotalSeconds < 1)
                     {
                         serverData = lastReceivedLeaderboardData;
@@ -715,6 +721,7 @@ namespace RimChess.Online
                 var leaderboardData = new LeaderboardDataWithTimestamp
                 {
                     ReceivedAt = DateTime.Now,
+                    RequestId = GetStringValue(data, "requestId", ""),
                     Entries = new List<LeaderboardEntry>(),
                     TotalCount = GetIntValue(data, "totalCount", 0),
                     Offset = GetIntValue(data, "offset", 0),
@@ -838,6 +845,8 @@ namespace RimChess.Online
 
         public void SetCurrentOnlineGame(OnlineGameSession game)
         {
+            // The session being replaced stops receiving this manager's events.
+            if (currentOnlineGame != game) currentOnlineGame?.DetachFromNetwork();
             currentOnlineGame = game;
         }
 
@@ -850,6 +859,7 @@ namespace RimChess.Online
         private class LeaderboardDataWithTimestamp : LeaderboardData
         {
             public DateTime ReceivedAt { get; set; }
+            public string RequestId { get; set; }
         }
     }
 

@@ -40,6 +40,11 @@ namespace RimChess.Online
         /// server's echo of a local move, or any game ending clears it.
         /// </summary>
         private bool waitingForRemoteMove;
+        /// <summary>
+        /// Set by the first of the end-of-game effect methods to run. The local move, the server's
+        /// echo of it and the server's game over all report the same ending.
+        /// </summary>
+        private bool gameEndEffectsApplied;
         
         // Server timer synchronization
         private int serverPlayerTimeRemaining;  // Server's authoritative time for current player
@@ -225,7 +230,7 @@ namespace RimChess.Online
             // Registration and the four handler subscriptions happen only when a NetworkManager
             // instance exists; without one, the session still accepts local moves but receives no
             // moves, chat, results or clock updates. ExposeData makes the same subscriptions again
-            // after a load, and the finalizer removes them.
+            // after a load, and DetachFromNetwork removes them when a newer session is set.
             if (NetworkManager.Instance != null)
             {
                 NetworkManager.Instance.OnMoveReceived += HandleRemoteMove;
@@ -621,9 +626,9 @@ namespace RimChess.Online
                 // Check if this is the server echoing our own move back
                 string localPlayerUsername = NetworkManager.Instance?.CurrentUser?.Username;
                 // A sender equal to the local username marks the server repeating a move this
-                // client already applied in MakeMove. It is not replayed or added to history; only
-                // the position is reconciled, with a differing server FEN replacing the local
-                // board.
+                // client already applied in MakeMove. It is not replayed, added to history, counted
+                // or checked for an ending again; only the position is reconciled, with a differing
+                // server FEN replacing the local board.
                 if (moveData.Player == localPlayerUsername)
                 {
                     DebugLog("Received echo of our own move from server - synchronizing state only");
@@ -653,6 +658,8 @@ namespace RimChess.Online
                     
                     // Don't update move history - we already did this locally
                     // Don't make the move again - we already applied it locally
+                    // MakeMove also counted it and ran the end-of-game checks
+                    return;
                 }
                 else
                 {
@@ -872,6 +879,9 @@ namespace RimChess.Online
             // granted in place.
             try
             {
+                // One ending gives its effects once, whichever path reports it first.
+                if (gameEndEffectsApplied) return;
+                gameEndEffectsApplied = true;
                 if (playerWon)
                 {
                     // Apply victory effects - use RNG value for victory
@@ -924,6 +934,9 @@ namespace RimChess.Online
             // gives a joy gain of 0.75.
             try
             {
+                // One ending gives its effects once, whichever path reports it first.
+                if (gameEndEffectsApplied) return;
+                gameEndEffectsApplied = true;
                 // Draw effects - moderate XP and joy
                 // RNG for draw XP
                 int intellectualXp = UnityEngine.Random.Range(1500, 2500);
@@ -1080,7 +1093,8 @@ namespace RimChess.Online
             
             // The lowercased server reason sets the board state; a null or unrecognised reason
             // counts as a draw, and timeout is stored as Resigned. For every reason, the code
-            // after the switch then clears the turn flag, runs ApplyOnlineGameEndEffects, posts a
+            // after the switch then clears the turn flag, runs ApplyOnlineGameEndEffects (a no-op
+            // when the ending's effects were already applied), posts a
             // summary letter typed by the Winner field and refreshes the window.
             DebugLog($"Game over: {gameOverData.Result} - {gameOverData.Reason}");
             
@@ -1135,12 +1149,12 @@ namespace RimChess.Online
                     break;
                     
                 case "resignation":
-                    board.currentState = GameState.Resigned;
+                    board.Resign((gameOverData.ResignedPlayer == NetworkManager.Instance?.CurrentUser?.Username) == isPlayerWhiteOnline ? PieceColor.White : PieceColor.Black);
                     DebugLog($"Game ended by resignation from {gameOverData.ResignedPlayer}");
                     break;
                     
                 case "timeout":
-                    board.currentState = GameState.Resigned; // Handle timeout as resignation
+                    board.Resign((gameOverData.TimedOutPlayer == NetworkManager.Instance?.CurrentUser?.Username) == isPlayerWhiteOnline ? PieceColor.White : PieceColor.Black); // Handle timeout as resignation
                     DebugLog("Game ended by timeout");
                     break;
                     
@@ -1317,6 +1331,9 @@ namespace RimChess.Online
         {
             try
             {
+                // One ending gives its effects once, whichever path reports it first.
+                if (gameEndEffectsApplied) return;
+                gameEndEffectsApplied = true;
                 // Sorts the result into won, lost or draw, treating resignation and timeout alike.
                 // Example: reason timeout with ResignedPlayer equal to the local username → lost,
                 // 300–799 Intellectual XP and the lost-on-time letter. The same with the
@@ -1547,7 +1564,7 @@ namespace RimChess.Online
             // Only the local player is handled. ResignGame runs first: when a NetworkManager
             // exists, it sends a resignation, marks the board Resigned and applies the resignation
             // effects. The state is then set to Resigned again, which also covers the case without
-            // a NetworkManager, and the time-forfeit effects are applied.
+            // a NetworkManager, where the time-forfeit effects are the ones applied.
             if (timedOutPlayer == player1)
             {
                 Messages.Message("⏰ Time forfeit! You lost on time.", timedOutPlayer, MessageTypeDefOf.NegativeEvent, true);
@@ -1570,6 +1587,9 @@ namespace RimChess.Online
             // this class.
             try
             {
+                // One ending gives its effects once, whichever path reports it first.
+                if (gameEndEffectsApplied) return;
+                gameEndEffectsApplied = true;
                 // Apply defeat effects - use RNG value for time forfeit
                 var thoughtDef = DefDatabase<ThoughtDef>.GetNamed("ChessRankedDefeat", true);
                 if (thoughtDef != null)
@@ -1609,7 +1629,7 @@ namespace RimChess.Online
             NetworkManager.Instance.ResignGame(onlineGameId);
             
             // Update local game state immediately
-            board.currentState = GameState.Resigned;
+            board.Resign(isPlayerWhiteOnline ? PieceColor.White : PieceColor.Black);
             
             // Apply local player resignation effects immediately
             ApplyLocalPlayerResignationEffects();
@@ -1622,6 +1642,9 @@ namespace RimChess.Online
         {
             try
             {
+                // One ending gives its effects once, whichever path reports it first.
+                if (gameEndEffectsApplied) return;
+                gameEndEffectsApplied = true;
                 // Grants the defeat memory, 500–999 Intellectual XP, joy of 0.3 × the recreation
                 // multiplier and 100–199 Social XP, then a letter naming the XP gained; the
                 // username is used only for the log line.
@@ -1684,6 +1707,22 @@ namespace RimChess.Online
                     NetworkManager.Instance.OnGameOver += HandleGameOver;
                     NetworkManager.Instance.OnTimerUpdate += HandleTimerUpdate;
                 }
+            }
+        }
+        
+        /// <summary>
+        /// Removes the four handler subscriptions; NetworkManager calls it when another online
+        /// session takes this one's place, since the finalizer cannot run while the handlers are
+        /// held.
+        /// </summary>
+        public void DetachFromNetwork()
+        {
+            if (NetworkManager.Instance != null)
+            {
+                NetworkManager.Instance.OnMoveReceived -= HandleRemoteMove;
+                NetworkManager.Instance.OnChatReceived -= HandleChatMessage;
+                NetworkManager.Instance.OnGameOver -= HandleGameOver;
+                NetworkManager.Instance.OnTimerUpdate -= HandleTimerUpdate;
             }
         }
         

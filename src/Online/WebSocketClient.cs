@@ -126,15 +126,16 @@ namespace RimChess.Online
         }
 
         /// <summary>
-        /// Returns false at once, without touching the socket, while isReconnecting is set. On
+        /// Returns false at once, without touching the socket, while isReconnecting is set, unless
+        /// AttemptReconnect itself is the caller (reconnect true). On
         /// success it returns true as soon as the WebSocket is open and the loops have started. The
         /// Socket.IO handshake finishes later on the receive task and is signalled by OnConnected.
         /// </summary>
-        public async Task<bool> ConnectAsync(string url)
+        public async Task<bool> ConnectAsync(string url, bool reconnect = false)
         {
             lock (connectionLock)
             {
-                if (isReconnecting)
+                if (isReconnecting && !reconnect)
                 {
                     return false;
                 }
@@ -145,6 +146,10 @@ namespace RimChess.Online
                 ServerUrl = url;
                 isManualDisconnect = false;
                 DebugLog($"Attempting to connect to {url}");
+
+                // Clean up any existing connection first; this also clears the old session id,
+                // which a server rejects once that session is gone
+                await CleanupConnection();
 
                 // Parse the URL and construct Socket.IO endpoint with proper EIO parameter
                 var uri = new Uri(url);
@@ -168,16 +173,12 @@ namespace RimChess.Online
                 // Add session ID if we have one (for reconnection)
                 if (!string.IsNullOrEmpty(sessionId))
                 {
-                    // The URL is built before CleanupConnection runs, and cleanup clears
-                    // sessionId. The sid appended is whatever the previous session left, and it is
-                    // empty after a DisconnectAsync.
+                    // The URL is built after CleanupConnection, which clears sessionId, so a new
+                    // connection carries no id of a session that has ended.
                     socketIOUrl += $"&sid={sessionId}";
                 }
                 
                 DebugLog($"Connecting to Socket.IO URL: {socketIOUrl}");
-
-                // Clean up any existing connection first
-                await CleanupConnection();
 
                 // A fresh socket and token source each time: the old socket was disposed and its
                 // loops cancelled by the cleanup just above.
@@ -232,11 +233,14 @@ namespace RimChess.Online
             {
                 DebugLog("Connection attempt timed out");
                 // Disposes the half-open socket and, through DisconnectAsync's finally, raises
-                // OnDisconnected with "Manual disconnect".
+                // OnDisconnected with "Manual disconnect"; the manual flag is cleared again below.
                 await DisconnectAsync();
+                // A failed attempt is no user disconnect, so later reconnects stay allowed
+                isManualDisconnect = false;
                 
-                // Start reconnection if auto-reconnect is enabled
-                if (autoReconnect && !isManualDisconnect)
+                // Start reconnection if auto-reconnect is enabled; a reconnect's own attempt
+                // chains the next one itself
+                if (autoReconnect && !isManualDisconnect && !reconnect)
                 {
                     _ = Task.Run(AttemptReconnect);
                 }
@@ -246,9 +250,12 @@ namespace RimChess.Online
             {
                 DebugLog($"Connection failed: {ex.Message}");
                 await DisconnectAsync();
+                // A failed attempt is no user disconnect, so later reconnects stay allowed
+                isManualDisconnect = false;
                 
-                // Start reconnection if auto-reconnect is enabled
-                if (autoReconnect && !isManualDisconnect)
+                // Start reconnection if auto-reconnect is enabled; a reconnect's own attempt
+                // chains the next one itself
+                if (autoReconnect && !isManualDisconnect && !reconnect)
                 {
                     _ = Task.Run(AttemptReconnect);
                 }
@@ -352,6 +359,7 @@ namespace RimChess.Online
                 isReconnecting = true;
             }
 
+            bool chainNext = false;
             try
             {
                 // The count goes up before the wait, so it is 1-based when read below. Attempt 1
@@ -371,7 +379,7 @@ namespace RimChess.Online
                 // before it connects.
                 if (!isManualDisconnect)
                 {
-                    var success = await ConnectAsync(ServerUrl);
+                    var success = await ConnectAsync(ServerUrl, reconnect: true);
                     if (success)
                     {
                         DebugLog("Reconnection successful");
@@ -381,9 +389,9 @@ namespace RimChess.Online
                     else if (reconnectAttempts < maxReconnectAttempts)
                     {
                         // Schedule next attempt
-                        _ = Task.Run(AttemptReconnect);
-                        // Chains another attempt as a new task instead of looping. This task's
-                        // finally then clears isReconnecting.
+                        chainNext = true;
+                        // Chains another attempt as a new task instead of looping, started by the
+                        // finally once isReconnecting is cleared, so it is not turned away.
                         return;
                     }
 
@@ -399,6 +407,8 @@ namespace RimChess.Online
                 {
                     isReconnecting = false;
                 }
+                if (chainNext)
+                    _ = Task.Run(AttemptReconnect);
             }
         }
 
@@ -578,6 +588,8 @@ namespace RimChess.Online
         {
             var buffer = new byte[8192];
             var messageBuilder = new StringBuilder();
+            // Keeps a character split across two frames until its last bytes arrive.
+            var utf8 = Encoding.UTF8.GetDecoder();
 
             try
             {
@@ -603,8 +615,8 @@ namespace RimChess.Online
                     
                     if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        var chunk = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                        messageBuilder.Append(chunk);
+                        var chunk = new char[Encoding.UTF8.GetMaxCharCount(result.Count)];
+                        messageBuilder.Append(chunk, 0, utf8.GetChars(buffer, 0, result.Count, chunk, 0, result.EndOfMessage));
 
                         if (result.EndOfMessage)
                         {
@@ -949,9 +961,9 @@ namespace RimChess.Online
                 if (obj is bool boolVal)
                     return boolVal ? "true" : "false";
 
-                // Numbers are written with ToString(), so {"a", 1} becomes {"a":1}.
+                // Numbers are written in the invariant culture, so {"a", 1.5} becomes {"a":1.5}.
                 if (obj is int || obj is long || obj is float || obj is double)
-                    return obj.ToString();
+                    return Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture);
 
                 if (obj is Dictionary<string, object> dict)
                 {
@@ -1082,12 +1094,12 @@ namespace RimChess.Online
                 return false;
 
             if (json.StartsWith("\"") && json.EndsWith("\""))
-                return json.Substring(1, json.Length - 2).Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\r", "\r");
+                return System.Text.RegularExpressions.Regex.Unescape(json.Substring(1, json.Length - 2));
 
             if (int.TryParse(json, out var intVal))
                 return intVal;
 
-            if (double.TryParse(json, out var doubleVal))
+            if (double.TryParse(json, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var doubleVal))
                 return doubleVal;
 
             if (json.StartsWith("{"))

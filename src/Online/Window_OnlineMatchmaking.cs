@@ -783,7 +783,7 @@ namespace RimChess.Online
             
             // Pulsing effect for status
             float pulse = (Mathf.Sin(animationTime * 4f) + 1f) * 0.1f + 0.9f;
-            GUI.color = Color.Lerp(statusColor, Color.white, pulse);
+            GUI.color = Color.Lerp(statusColor, Color.white, 1f - pulse); // at most a tenth toward white
             
             var statusStyle = new GUIStyle(Text.CurFontStyle)
             {
@@ -984,7 +984,7 @@ namespace RimChess.Online
                 
                 // Animated background
                 float pulse = (Mathf.Sin(animationTime * 3f) + 1f) * 0.1f + 0.1f;
-                GUI.color = Color.Lerp(statusColor, Color.white, pulse);
+                GUI.color = Color.Lerp(statusColor, Color.white, 1f - pulse); // at most a tenth toward white
                 Widgets.DrawBoxSolid(messageRect, new Color(GUI.color.r, GUI.color.g, GUI.color.b, 0.2f));
                 GUI.color = Color.white;
                 
