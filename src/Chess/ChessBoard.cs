@@ -1595,8 +1595,8 @@ namespace RimChess.Chess
         /// Replaces the position from FEN text that has at least four space-separated fields. The
         /// two counters default to 0 and 1 when they are missing, and any side field other than 'w'
         /// makes Black the side to move. Empty input, fewer than four fields or a placement
-        /// without eight ranks only logs a warning and returns. Parsing exceptions, such as a counter that is not a number, are
-        /// logged and reset the board with InitializeBoard.
+        /// without eight ranks only logs a warning and returns. Parsing exceptions, such as a
+        /// counter that is not a number, are logged and reset the board with InitializeBoard.
         /// </summary>
         public void LoadFromFEN(string fen)
         {
