@@ -37,7 +37,7 @@ namespace RimChess.Online
         /// capturing a token. Cancelling it in CleanupConnection stops whichever loops are watching
         /// the current source.
         /// </summary>
-        private CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationTokenSource;
         /// <summary>
         /// Raw packet strings waiting to be sent. Any thread may enqueue, but only SendLoop
         /// dequeues, so the socket never sees two SendAsync calls at once. CleanupConnection does
@@ -86,21 +86,21 @@ namespace RimChess.Online
         /// unexpected loss from a deliberate close.
         /// </summary>
         private bool isSocketIOConnected = false;
-    private Timer heartbeatTimer;
-    private Timer pingTimer;
-    private Timer reconnectTimer;
-    private int reconnectAttempts = 0;
-    /// <summary>
-    /// Equals the length of reconnectDelays, so each attempt gets its own delay.
-    /// </summary>
-    private const int maxReconnectAttempts = 5;
-    /// <summary>
-    /// Set by DisconnectAsync and cleared at the start of ConnectAsync. The reconnect paths check
-    /// it before scheduling or retrying.
-    /// </summary>
-    private bool isManualDisconnect = false;
-    private string sessionId = null;
-    private bool isReconnecting = false;
+        private Timer heartbeatTimer;
+        private Timer pingTimer;
+        private Timer reconnectTimer;
+        private int reconnectAttempts = 0;
+        /// <summary>
+        /// Equals the length of reconnectDelays, so each attempt gets its own delay.
+        /// </summary>
+        private const int maxReconnectAttempts = 5;
+        /// <summary>
+        /// Set by DisconnectAsync and cleared at the start of ConnectAsync. The reconnect paths check
+        /// it before scheduling or retrying.
+        /// </summary>
+        private bool isManualDisconnect = false;
+        private string sessionId = null;
+        private bool isReconnecting = false;
 
         /// <summary>
         /// Needs both an open transport and a completed Socket.IO handshake. ConnectAsync returning
@@ -183,7 +183,7 @@ namespace RimChess.Online
                 // A fresh socket and token source each time: the old socket was disposed and its
                 // loops cancelled by the cleanup just above.
                 webSocket = new ClientWebSocket();
-                cancellationToken = new CancellationTokenSource();
+                cancellationTokenSource = new CancellationTokenSource();
 
                 // Set required headers for Socket.IO
                 webSocket.Options.AddSubProtocol("websocket");
@@ -197,7 +197,7 @@ namespace RimChess.Online
 
                 // Add connection timeout
                 using (var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
-                using (var combinedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Token, timeoutCts.Token))
+                using (var combinedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token, timeoutCts.Token))
                 {
                     // The linked token cancels after 20 s or when the instance source is
                     // cancelled. Either way the await throws OperationCanceledException, which is
@@ -209,10 +209,10 @@ namespace RimChess.Online
                 
                 // Start receive loop and wait for Socket.IO handshake
                 // Create a new cancellation token for the new connection
-                cancellationToken.Dispose();
+                cancellationTokenSource.Dispose();
                 // The source linked into the connect timeout is disposed and replaced before the
                 // loops start, so their token is unrelated to the 20-second timeout.
-                cancellationToken = new CancellationTokenSource();
+                cancellationTokenSource = new CancellationTokenSource();
                 
                 // Fire-and-forget tasks. ReceiveLoop must be running for the server's "0" open
                 // packet to be answered and the handshake to complete.
@@ -337,7 +337,7 @@ namespace RimChess.Online
             {
                 // Cancelling after the close makes the three loops leave their waits. ReceiveLoop
                 // may also have ended already on the Close frame.
-                cancellationToken?.Cancel();
+                cancellationTokenSource?.Cancel();
                 webSocket?.Dispose();
                 webSocket = null;
                 sessionId = null;
@@ -423,11 +423,11 @@ namespace RimChess.Online
             // This monitor only checks for transport-level issues and detects extended silence
             try
             {
-                while (!cancellationToken.Token.IsCancellationRequested)
+                while (!cancellationTokenSource.Token.IsCancellationRequested)
                 {
                     // Delay with the shared token, so cancellation ends the wait at once through
                     // OperationCanceledException.
-                    await Task.Delay(15000, cancellationToken.Token); // Check every 15 seconds
+                    await Task.Delay(15000, cancellationTokenSource.Token); // Check every 15 seconds
 
                     var now = DateTime.Now;
                     
@@ -531,7 +531,7 @@ namespace RimChess.Online
             {
                 // Polls the queue. When it is empty, or a send fails, the loop sleeps 10 ms before
                 // trying again. A dequeued message is not put back on failure.
-                while (!cancellationToken.Token.IsCancellationRequested)
+                while (!cancellationTokenSource.Token.IsCancellationRequested)
                 {
                     if (messageQueue.TryDequeue(out string message))
                     {
@@ -546,7 +546,7 @@ namespace RimChess.Online
                                     new ArraySegment<byte>(buffer),
                                     WebSocketMessageType.Text,
                                     true,
-                                    cancellationToken.Token
+                                    cancellationTokenSource.Token
                                 );
                                 // Only the first 100 characters are logged, and "..." is appended
                                 // even to shorter messages.
@@ -565,7 +565,7 @@ namespace RimChess.Online
                     }
 
                     // Nothing was sent, wait a bit
-                    await Task.Delay(10, cancellationToken.Token);
+                    await Task.Delay(10, cancellationTokenSource.Token);
                 }
             }
             catch (OperationCanceledException)
@@ -593,12 +593,12 @@ namespace RimChess.Online
 
             try
             {
-                while (webSocket.State == WebSocketState.Open && !cancellationToken.Token.IsCancellationRequested)
+                while (webSocket.State == WebSocketState.Open && !cancellationTokenSource.Token.IsCancellationRequested)
                 {
                     WebSocketReceiveResult result;
                     try
                     {
-                        result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken.Token);
+                        result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationTokenSource.Token);
                     }
                     catch (WebSocketException wsEx) when (wsEx.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely)
                     {
@@ -985,7 +985,7 @@ namespace RimChess.Online
                     return "[" + string.Join(",", items) + "]";
                 }
 
-                return $"\"{obj.ToString()}\"";
+                return $"\"{obj}\"";
             }
             catch (Exception ex)
             {
