@@ -656,14 +656,12 @@ namespace RimChess
             }
 
             // Clean up regardless
-            var tempAssignedChairs = new Dictionary<Pawn, Building>(assignedChairs);
             Pawn tempPendingPlayer = pendingPlayer; // Keep reference before clearing
             
             // The pending pawns are cleared only after the session and messages no longer need
             // them.
             pendingPlayer = null;
             pendingOpponent = null;
-            assignedChairs = tempAssignedChairs;
 
             // Auto-open chess window for the main player after a longer delay to ensure jobs are set up
             if (tempPendingPlayer != null && currentGame != null)

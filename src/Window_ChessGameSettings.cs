@@ -243,11 +243,11 @@ namespace RimChess
             if (enableIncrement)
             {
                 Rect incrementControlRow = listing.GetRect(24f);
-                Rect incrementLabelRect2 = new Rect(incrementControlRow.x + 30f, incrementControlRow.y, 120f, incrementControlRow.height);
+                Rect incrementSecondsLabelRect = new Rect(incrementControlRow.x + 30f, incrementControlRow.y, 120f, incrementControlRow.height);
                 Rect incrementSliderRect = new Rect(incrementControlRow.x + 155f, incrementControlRow.y, incrementControlRow.width - 200f, incrementControlRow.height);
                 Rect incrementValueRect = new Rect(incrementControlRow.x + incrementControlRow.width - 40f, incrementControlRow.y, 40f, incrementControlRow.height);
                 
-                Widgets.Label(incrementLabelRect2, "Increment seconds:");
+                Widgets.Label(incrementSecondsLabelRect, "Increment seconds:");
                 // The minimum is 1, so an enabled increment is never zero seconds.
                 incrementSeconds = (int)Widgets.HorizontalSlider(incrementSliderRect, incrementSeconds, 1f, 30f, true);
                 Widgets.Label(incrementValueRect, incrementSeconds.ToString());
@@ -389,8 +389,7 @@ namespace RimChess
             if (eloHediff != null)
             {
                 // Severity is 0.0-1.0, so multiply by 1000 and add 1000 to get ELO range
-                float severity = eloHediff.Severity;
-                return (int)(severity * 1000f) + 1000;
+                return (int)(eloHediff.Severity * 1000f) + 1000;
             }
             return 1200; // Default ELO
         }

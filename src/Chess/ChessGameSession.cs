@@ -236,13 +236,12 @@ namespace RimChess.Chess
         {
             if (board.CurrentPlayer == PieceColor.White)
             {
-                // Both branches of the inner conditional yield null, so the opponent's turn always
-                // reads as null here.
-                return isPlayer1White ? player1 : (player2 == null ? null : null); // AI or actual player2
+                // The opponent's turn always reads as null here.
+                return isPlayer1White ? player1 : null;
             }
             else
             {
-                return isPlayer1White ? (player2 == null ? null : null) : player1; // AI or actual player2
+                return isPlayer1White ? null : player1;
             }
         }
 
@@ -1255,11 +1254,9 @@ namespace RimChess.Chess
             {
                 int player2ELO = GetPlayerELO(player2);
                 // player1's rating has already been written back at this point, so the value saved
-                // at the top of the method is used instead.
-                int player1ELO = player1ELOBeforeUpdate;
-
-                // The same formula from player2's side; the two expected scores add up to 1.
-                double expectedScore2 = 1.0 / (1.0 + Math.Pow(10.0, (player1ELO - player2ELO) / 400.0));
+                // at the top of the method is used instead. The same formula from player2's side;
+                // the two expected scores add up to 1.
+                double expectedScore2 = 1.0 / (1.0 + Math.Pow(10.0, (player1ELOBeforeUpdate - player2ELO) / 400.0));
                 
                 double actualScore2 = 0.5; // Draw
                 if (winner == player2) actualScore2 = 1.0;

@@ -854,18 +854,17 @@ namespace RimChess.Online
             // Returns false for any state but Checkmate. In a mated position the side to move is
             // the loser, so the local player wins exactly when the side to move is not the local
             // colour. Example: local White and Black to move → isCurrentPlayerWhite false,
-            // localPlayerIsWhite true → true.
+            // isPlayerWhiteOnline true → true.
             if (board.CurrentState != GameState.Checkmate)
                 return false;
                 
             // The player whose turn it would be after checkmate is the loser
             // So the current player is the loser, the other player is the winner
             bool isCurrentPlayerWhite = board.CurrentPlayer == PieceColor.White;
-            bool localPlayerIsWhite = isPlayerWhiteOnline;
             
             // If it's white's turn (after black's checkmate), then black wins
             // If it's black's turn (after white's checkmate), then white wins
-            return (isCurrentPlayerWhite && !localPlayerIsWhite) || (!isCurrentPlayerWhite && localPlayerIsWhite);
+            return (isCurrentPlayerWhite && !isPlayerWhiteOnline) || (!isCurrentPlayerWhite && isPlayerWhiteOnline);
         }
         
         // Helper method to apply checkmate effects to pawns
@@ -1213,7 +1212,7 @@ namespace RimChess.Online
                 player2TimeRemaining = serverOpponentTimeRemaining;
                 
                 // Show timeout warning for local player
-                String playerUsername = NetworkManager.Instance?.CurrentUser?.Username ?? player1?.Name?.ToStringShort ?? "You";
+                string playerUsername = NetworkManager.Instance?.CurrentUser?.Username ?? player1?.Name?.ToStringShort ?? "You";
                 // A warning fires whenever a clock is between 1 and 600 ticks, that is at most 10
                 // seconds, on every update received in that window. Example: 420 ticks → Only 7
                 // seconds left!. A clock at exactly 0 gets no warning.
