@@ -938,7 +938,7 @@ namespace RimChess
         {
             // Builds a rating table for colonists spawned on the current map; other maps are not
             // included.
-            var leaderboard = new List<(Pawn, int, string)>();
+            var leaderboard = new List<(Pawn pawn, int elo, string rank)>();
             
             // Uses the current map, so the result changes with whichever map the player is
             // viewing.
@@ -968,7 +968,7 @@ namespace RimChess
             }
             
             // Sorted highest first; OrderByDescending is stable, so equal ratings keep map order.
-            return leaderboard.OrderByDescending(x => x.Item2).ToList();
+            return leaderboard.OrderByDescending(x => x.elo).ToList();
         }
         
         /// <summary>

@@ -1743,29 +1743,29 @@ namespace RimChess.Chess
             }
 
             // White rooks
-            var whiteRook1 = GetPiece(new Vector2i(7, 0)); // h1
-            if (whiteRook1 != null && whiteRook1.type == PieceType.Rook)
+            var whiteKingsideRook = GetPiece(new Vector2i(7, 0)); // h1
+            if (whiteKingsideRook != null && whiteKingsideRook.type == PieceType.Rook)
             {
-                whiteRook1.hasMoved = !whiteKingsideCastle;
+                whiteKingsideRook.hasMoved = !whiteKingsideCastle;
             }
 
-            var whiteRook2 = GetPiece(new Vector2i(0, 0)); // a1
-            if (whiteRook2 != null && whiteRook2.type == PieceType.Rook)
+            var whiteQueensideRook = GetPiece(new Vector2i(0, 0)); // a1
+            if (whiteQueensideRook != null && whiteQueensideRook.type == PieceType.Rook)
             {
-                whiteRook2.hasMoved = !whiteQueensideCastle;
+                whiteQueensideRook.hasMoved = !whiteQueensideCastle;
             }
 
             // Black rooks
-            var blackRook1 = GetPiece(new Vector2i(7, 7)); // h8
-            if (blackRook1 != null && blackRook1.type == PieceType.Rook)
+            var blackKingsideRook = GetPiece(new Vector2i(7, 7)); // h8
+            if (blackKingsideRook != null && blackKingsideRook.type == PieceType.Rook)
             {
-                blackRook1.hasMoved = !blackKingsideCastle;
+                blackKingsideRook.hasMoved = !blackKingsideCastle;
             }
 
-            var blackRook2 = GetPiece(new Vector2i(0, 7)); // a8
-            if (blackRook2 != null && blackRook2.type == PieceType.Rook)
+            var blackQueensideRook = GetPiece(new Vector2i(0, 7)); // a8
+            if (blackQueensideRook != null && blackQueensideRook.type == PieceType.Rook)
             {
-                blackRook2.hasMoved = !blackQueensideCastle;
+                blackQueensideRook.hasMoved = !blackQueensideCastle;
             }
         }
     }

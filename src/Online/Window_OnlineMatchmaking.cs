@@ -142,10 +142,10 @@ namespace RimChess.Online
             this.absorbInputAroundWindow = false;
 
             // Check if player is already in an active game - redirect to game window if so
-            NetworkManager myNetworkManager = NetworkManager.Instance;
+            NetworkManager networkManager = NetworkManager.Instance;
             // Only a game whose board has not ended counts; a finished game falls through to
             // normal matchmaking.
-            if (myNetworkManager?.CurrentOnlineGame != null && !myNetworkManager.CurrentOnlineGame.board.IsGameEnded())
+            if (networkManager?.CurrentOnlineGame != null && !networkManager.CurrentOnlineGame.board.IsGameEnded())
             {
                 DebugLog("Active online game detected - redirecting to chess window instead of matchmaking");
                 
@@ -153,9 +153,9 @@ namespace RimChess.Online
                 LongEventHandler.QueueLongEvent(() =>
                 {
                     Find.WindowStack.TryRemove(this);
-                    var chessWindow = new Window_ChessOnline(myNetworkManager.CurrentOnlineGame, pawn);
+                    var chessWindow = new Window_ChessOnline(networkManager.CurrentOnlineGame, pawn);
                     Find.WindowStack.Add(chessWindow);
-                    Messages.Message($"Restored your active online chess game vs {myNetworkManager.CurrentOnlineGame.RemoteOpponentName}", 
+                    Messages.Message($"Restored your active online chess game vs {networkManager.CurrentOnlineGame.RemoteOpponentName}", 
                         new TargetInfo(pawn), MessageTypeDefOf.PositiveEvent, historical: true);
                 }, "Restoring active game", false, null);
                 
@@ -703,7 +703,7 @@ namespace RimChess.Online
             // RotateAroundPivot changes GUI.matrix, so the saved matrix is restored after each
             // piece. Otherwise the second piece, the title and every later widget would be drawn
             // rotated.
-            Matrix4x4 m = GUI.matrix;
+            Matrix4x4 originalMatrix = GUI.matrix;
             GUIUtility.RotateAroundPivot(rotation, leftPieceRect.center);
             var leftPieceStyle = new GUIStyle(Text.CurFontStyle)
             {
@@ -712,7 +712,7 @@ namespace RimChess.Online
                 alignment = TextAnchor.MiddleCenter
             };
             GUI.Label(leftPieceRect, "♔", leftPieceStyle);
-            GUI.matrix = m;
+            GUI.matrix = originalMatrix;
             
             // Different rotation for right piece (counter-rotate)
             GUIUtility.RotateAroundPivot(-rotation, rightPieceRect.center);
@@ -723,7 +723,7 @@ namespace RimChess.Online
                 alignment = TextAnchor.MiddleCenter
             };
             GUI.Label(rightPieceRect, "♕", rightPieceStyle);
-            GUI.matrix = m;
+            GUI.matrix = originalMatrix;
 
             // Title
             var titleRect = new Rect(headerRect.x + 30, headerRect.y, 
