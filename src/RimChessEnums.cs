@@ -9,7 +9,3 @@ namespace RimChess
 
     public enum NotificationLevel { Minimal, Normal, Detailed }
 }
-
-namespace RimChess.Multiplayer
-{
-}

@@ -6,7 +6,6 @@
  * recreation multiplier through RimChessMod.Settings. enableDebugging is a computed view of
  * debugLevel and is not saved.
  */
-using RimChess.Multiplayer;
 using UnityEngine;
 using Verse;
 

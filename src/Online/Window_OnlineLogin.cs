@@ -20,7 +20,7 @@ namespace RimChess.Online
 
         // Form fields
         private string serverUrl = "";
-        private readonly string DEFAULT_SERVER_URL = "https://203.0.113.10:3030";
+        private const string DEFAULT_SERVER_URL = "https://203.0.113.10:3030";
         private string username = "";
         private string password = "";
         private string confirmPassword = "";
