@@ -152,9 +152,13 @@ namespace RimChess.Tests
             TestHost.NewGame();
             int port = Host.FreePort();
             var client = new WebSocketClient();
-            // Nothing listens yet: the first connect fails and the client keeps trying.
+            // Nothing listens there: the connect fails, and a connect to the live server right after gets in.
             Assert.False(client.ConnectAsync($"ws://127.0.0.1:{port}").Result);
+            Assert.True(client.ConnectAsync(this.server.Url).Result);
+            Assert.True(Until(() => client.IsConnected));
+            client.DisconnectAsync().Wait();
             var server = GameServer.Start(port);
+            Assert.True(client.ConnectAsync($"ws://127.0.0.1:{port}").Result);
             Assert.True(Until(() => client.IsConnected));
             // The server goes and comes back: the first reconnect attempt (after 2 s) gets in.
             server.Kill(true);

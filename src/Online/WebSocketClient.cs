@@ -233,32 +233,23 @@ namespace RimChess.Online
             {
                 DebugLog("Connection attempt timed out");
                 // Disposes the half-open socket and, through DisconnectAsync's finally, raises
-                // OnDisconnected with "Manual disconnect"; the manual flag is cleared again below.
+                // OnDisconnected with "Manual disconnect". That sets the manual flag, which only
+                // a reconnect's own attempt clears again below.
                 await DisconnectAsync();
-                // A failed attempt is no user disconnect, so later reconnects stay allowed
-                isManualDisconnect = false;
-                
-                // Start reconnection if auto-reconnect is enabled; a reconnect's own attempt
-                // chains the next one itself
-                if (autoReconnect && !isManualDisconnect && !reconnect)
-                {
-                    _ = Task.Run(AttemptReconnect);
-                }
+                // A reconnect's failed attempt is no user disconnect, so its chained attempt goes
+                // on. A caller's failed connect starts no reconnect: a chain to its URL would turn
+                // away the caller's next connect, to whatever URL.
+                if (reconnect)
+                    isManualDisconnect = false;
                 return false;
             }
             catch (Exception ex)
             {
                 DebugLog($"Connection failed: {ex.Message}");
                 await DisconnectAsync();
-                // A failed attempt is no user disconnect, so later reconnects stay allowed
-                isManualDisconnect = false;
-                
-                // Start reconnection if auto-reconnect is enabled; a reconnect's own attempt
-                // chains the next one itself
-                if (autoReconnect && !isManualDisconnect && !reconnect)
-                {
-                    _ = Task.Run(AttemptReconnect);
-                }
+                // As above: only a reconnect's failed attempt clears the flag for its chained attempt
+                if (reconnect)
+                    isManualDisconnect = false;
                 return false;
             }
         }
